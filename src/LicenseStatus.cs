@@ -1,0 +1,14 @@
+namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
+{
+    public enum LicenseStatus
+    {
+        Unregistered = 0,
+        Registered = 1,
+        Expired = 3,
+        BadProof = 4,
+        BadSerialNumber = 5,
+        Development = 6,
+        ContactToSupport = 7,
+        TrialExpired = 8
+    }
+}

@@ -1,0 +1,8 @@
+namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
+{
+    public enum TransactMode
+    {
+        Authorize = 0,
+        AuthorizeAndCapture = 2
+    }
+}
