@@ -30,6 +30,40 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// </summary>
         public static string DefaultPaymentMethodName => "PayPal Card Payment";
 
+        public static string DefaultCheckoutBrandColor => "black";
+
+        /// <summary>
+        /// A hex colour (#rgb or #rrggbb) or a colour name
+        /// </summary>
+        public static string CheckoutColorRegexPattern => "^(#[0-9a-fA-F]{3}|#[0-9a-fA-F]{6}|[a-zA-Z]{3,20})$";
+
+        /// <summary>
+        /// Route name of the checkout page
+        /// </summary>
+        public static string CheckoutRouteName => "PayPalFastlaneCheckout";
+
+        public static string OrderStatusApproved => "APPROVED";
+
+        public static string PaypalMissingSummaryError => "The PayPal capture has no status";
+
+        public static string SettingsAllAsDictionaryCachePrefix => "Nop.setting.";
+
+        #region Views and host admin pages
+
+        public static string DeferredPrefix => "~/Plugins/Misc.PayPalFastlaneCheckout/Views/";
+
+        public static string DeferredSuffix => ".cshtml";
+
+        public static string ViewPath => "Configure";
+
+        public static string InstallPayPalFastlaneCheckoutControllerName => "List";
+
+        public static string LocalPluginControllerName => "Plugin";
+
+        public static string PayPalFastlaneCheckoutPluginArea => "Admin";
+
+        #endregion
+
         #region Payment Logo defaults
 
         /// <summary>

@@ -26,27 +26,27 @@ public partial class PayPalFastlaneCheckoutPlugin :
 
     public async Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest)
     {
-        var paypalPaymentSettings = await sq.LoadSettingAsync<PayPalFastlaneCheckoutSettings>(refundPaymentRequest.Order.StoreId);
+        var paypalPaymentSettings = await _settingService.LoadSettingAsync<PayPalFastlaneCheckoutSettings>(refundPaymentRequest.Order.StoreId);
 
         var result = new RefundPaymentResult();
 
         if (string.IsNullOrWhiteSpace(refundPaymentRequest.Order.CaptureTransactionId))
         {
-            result.AddError(await sn.GetResourceAsync("Plugins.MelveVo.PayPalFastlaneCheckout.Refund.CaptureMissing"));
+            result.AddError(await _localizationService.GetResourceAsync("Plugins.MelveVo.PayPalFastlaneCheckout.Refund.CaptureMissing"));
             return result;
         }
 
         try
         {
-            if (p)
+            if (showDebugInfo)
             {
-                await LogAsync($"--> PayPalHttpClient.Refund for {refundPaymentRequest.Order.CaptureTransactionId}. Amount: {refundPaymentRequest.AmountToRefund}");
+                await LogDebug($"--> PayPalHttpClient.Refund for {refundPaymentRequest.Order.CaptureTransactionId}. Amount: {refundPaymentRequest.AmountToRefund}");
             }
 
-            var amountToRefund = await sy.ConvertOrderAmountAsync(refundPaymentRequest.AmountToRefund, paypalPaymentSettings.SupportMultiCurrency, refundPaymentRequest.Order);
+            var amountToRefund = await _paypalService.ConvertOrderAmountAsync(refundPaymentRequest.AmountToRefund, paypalPaymentSettings.SupportMultiCurrency, refundPaymentRequest.Order);
             var calculatedAmount = amountToRefund.Item1;
             var calculatedCurrency = amountToRefund.Item2;
-            tb.UseSettings(paypalPaymentSettings);
+            _apiClient.UseSettings(paypalPaymentSettings);
 
             decimal? refundAmount = null;
             if (refundPaymentRequest.IsPartialRefund)
@@ -54,7 +54,7 @@ public partial class PayPalFastlaneCheckoutPlugin :
                 refundAmount = calculatedAmount;
             }
 
-            var refundResult = await tb.RefundCaptureAsync(
+            var refundResult = await _apiClient.RefundCaptureAsync(
                 refundPaymentRequest.Order.CaptureTransactionId,
                 refundAmount,
                 calculatedCurrency?.CurrencyCode ?? "USD");
@@ -72,25 +72,25 @@ public partial class PayPalFastlaneCheckoutPlugin :
                     return result;
             }
 
-            if (p)
+            if (showDebugInfo)
             {
-                await LogAsync($"<-- PayPalHttpClient.Refund {refundResult.Id} status: {refundResult.Status}");
+                await LogDebug($"<-- PayPalHttpClient.Refund {refundResult.Id} status: {refundResult.Status}");
             }
         }
         catch (PayPalApiException exc)
         {
-            if (p)
+            if (showDebugInfo)
             {
-                await LogAsync($"Failed to refund PayPal capture {refundPaymentRequest.Order.CaptureTransactionId}. {exc.Message}");
+                await LogDebug($"Failed to refund PayPal capture {refundPaymentRequest.Order.CaptureTransactionId}. {exc.Message}");
             }
 
             result.AddError($"Paypal PayPal refund failed: {exc.Message}");
         }
         catch (Exception exc)
         {
-            if (p)
+            if (showDebugInfo)
             {
-                await LogAsync($"Failed to refund PayPal capture {refundPaymentRequest.Order.CaptureTransactionId}. {exc.Message}");
+                await LogDebug($"Failed to refund PayPal capture {refundPaymentRequest.Order.CaptureTransactionId}. {exc.Message}");
             }
 
             if (result.Success)
@@ -106,13 +106,13 @@ public partial class PayPalFastlaneCheckoutPlugin :
     {
         var result = new VoidPaymentResult();
         var order = voidPaymentRequest.Order;
-        var paypalPaymentSettings = await sq.LoadSettingAsync<PayPalFastlaneCheckoutSettings>(order.StoreId);
+        var paypalPaymentSettings = await _settingService.LoadSettingAsync<PayPalFastlaneCheckoutSettings>(order.StoreId);
 
         try
         {
-            if (p)
+            if (showDebugInfo)
             {
-                await LogAsync($"--> PayPalHttpClient.Void for order #{voidPaymentRequest.Order?.Id}. Client ID used: {paypalPaymentSettings.ClientId}");
+                await LogDebug($"--> PayPalHttpClient.Void for order #{voidPaymentRequest.Order?.Id}. Client ID used: {paypalPaymentSettings.ClientId}");
             }
 
             var authorizationResultId = order.AuthorizationTransactionId;
@@ -122,29 +122,29 @@ public partial class PayPalFastlaneCheckoutPlugin :
                 return result;
             }
 
-            tb.UseSettings(paypalPaymentSettings);
-            var voidResult = await tb.VoidAuthorizationAsync(authorizationResultId);
-            result.NewPaymentStatus = MapVoidStatus(voidResult.Status);
+            _apiClient.UseSettings(paypalPaymentSettings);
+            var voidResult = await _apiClient.VoidAuthorizationAsync(authorizationResultId);
+            result.NewPaymentStatus = ParsePaymentStatus(voidResult.Status);
 
-            if (p)
+            if (showDebugInfo)
             {
-                await LogAsync($"<-- PayPalHttpClient.Void status: {voidResult.Status}");
+                await LogDebug($"<-- PayPalHttpClient.Void status: {voidResult.Status}");
             }
         }
         catch (PayPalApiException exc)
         {
-            if (p)
+            if (showDebugInfo)
             {
-                await LogAsync($"Failed to void PayPal transactions for order #{voidPaymentRequest.Order?.Id}. {exc.Message}");
+                await LogDebug($"Failed to void PayPal transactions for order #{voidPaymentRequest.Order?.Id}. {exc.Message}");
             }
 
             result.AddError($"PayPal void failed. {exc.Message}");
         }
         catch (Exception exc)
         {
-            if (p)
+            if (showDebugInfo)
             {
-                await LogAsync($"Failed to void PayPal transactions for order #{voidPaymentRequest.Order?.Id}. {exc.Message}");
+                await LogDebug($"Failed to void PayPal transactions for order #{voidPaymentRequest.Order?.Id}. {exc.Message}");
             }
 
             if (result.Success)
@@ -185,16 +185,16 @@ public partial class PayPalFastlaneCheckoutPlugin :
 
         if (!string.IsNullOrWhiteSpace(paypalOrderId))
         {
-            var customer = await st.GetCurrentCustomerAsync();
-            var store = await su.GetCurrentStoreAsync();
-            if (!await IsTrustedPayPalOrderReferenceAsync(customer, store.Id, paypalOrderId))
+            var customer = await _workContext.GetCurrentCustomerAsync();
+            var store = await _storeContext.GetCurrentStoreAsync();
+            if (!await HasFastlaneWebhookOrderConflictAsync(customer, paypalOrderId, store.Id))
             {
-                warnings.Add(await sn.GetResourceAsync("Plugins.MelveVo.PayPalFastlaneCheckout.ProcessPaymentFromScratch"));
+                warnings.Add(await _localizationService.GetResourceAsync("Plugins.MelveVo.PayPalFastlaneCheckout.ProcessPaymentFromScratch"));
             }
         }
         else if (string.IsNullOrWhiteSpace(paymentToken))
         {
-            warnings.Add(await sn.GetResourceAsync("Plugins.MelveVo.PayPalFastlaneCheckout.PaymentTokenMissing"));
+            warnings.Add(await _localizationService.GetResourceAsync("Plugins.MelveVo.PayPalFastlaneCheckout.PaymentTokenMissing"));
         }
 
         return warnings;
@@ -206,16 +206,16 @@ public partial class PayPalFastlaneCheckoutPlugin :
     public async Task<ProcessPaymentRequest> GetPaymentInfoAsync(IFormCollection form)
     {
         var request = new ProcessPaymentRequest();
-        var customer = await st.GetCurrentCustomerAsync();
-        var store = await su.GetCurrentStoreAsync();
-        var session = sx.HttpContext?.Session;
+        var customer = await _workContext.GetCurrentCustomerAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
+        var session = _httpContextAccessor.HttpContext?.Session;
 
         var paymentToken = form[PayPalFastlaneDefaults.PaymentTokenFormField].ToString();
         var paypalOrderId = form[PayPalFastlaneDefaults.PaypalOrderIdFormField].ToString().Trim();
         var fundingSource = form[PayPalFastlaneDefaults.FundingSourceFormField].ToString().Trim().ToLowerInvariant();
 
         var usePaypalOrderId = !string.IsNullOrWhiteSpace(paypalOrderId) &&
-            await IsTrustedPayPalOrderReferenceAsync(customer, store.Id, paypalOrderId);
+            await HasFastlaneWebhookOrderConflictAsync(customer, paypalOrderId, store.Id);
 
         if (usePaypalOrderId)
         {
@@ -225,13 +225,13 @@ public partial class PayPalFastlaneCheckoutPlugin :
                 session.Remove(PayPalFastlaneDefaults.PaymentToken);
             }
 
-            await sv.SaveAttributeAsync<string>(customer, PayPalFastlaneDefaults.PaypalOrderId, paypalOrderId, store.Id);
-            await sv.SaveAttributeAsync<string>(customer, PayPalFastlaneDefaults.PaymentToken, null, store.Id);
+            await _genericAttributeService.SaveAttributeAsync<string>(customer, PayPalFastlaneDefaults.PaypalOrderId, paypalOrderId, store.Id);
+            await _genericAttributeService.SaveAttributeAsync<string>(customer, PayPalFastlaneDefaults.PaymentToken, null, store.Id);
 
             request.CustomValues[PayPalFastlaneDefaults.PaypalOrderIdCustomValue] = paypalOrderId;
 
-            if (p)
-                await LogAsync($"--> GetPaymentInfo complete paypalOrderId: {paypalOrderId} fundingSource: {fundingSource}");
+            if (showDebugInfo)
+                await LogDebug($"--> GetPaymentInfo complete paypalOrderId: {paypalOrderId} fundingSource: {fundingSource}");
         }
         else if (!string.IsNullOrWhiteSpace(paymentToken))
         {
@@ -241,18 +241,18 @@ public partial class PayPalFastlaneCheckoutPlugin :
                 session.Remove(PayPalFastlaneDefaults.PaypalOrderId);
             }
 
-            await sv.SaveAttributeAsync<string>(customer, PayPalFastlaneDefaults.PaymentToken, paymentToken, store.Id);
-            await sv.SaveAttributeAsync<string>(customer, PayPalFastlaneDefaults.PaypalOrderId, null, store.Id);
+            await _genericAttributeService.SaveAttributeAsync<string>(customer, PayPalFastlaneDefaults.PaymentToken, paymentToken, store.Id);
+            await _genericAttributeService.SaveAttributeAsync<string>(customer, PayPalFastlaneDefaults.PaypalOrderId, null, store.Id);
 
-            if (p)
-                await LogAsync($"--> GetPaymentInfo complete payment token stored ({paymentToken.Length} chars)");
+            if (showDebugInfo)
+                await LogDebug($"--> GetPaymentInfo complete payment token stored ({paymentToken.Length} chars)");
         }
         else
         {
-            if (p && !string.IsNullOrWhiteSpace(paypalOrderId))
-                await LogAsync($"--> GetPaymentInfo rejected untrusted paypalOrderId: {paypalOrderId}. CustomerId: {customer.Id}");
+            if (showDebugInfo && !string.IsNullOrWhiteSpace(paypalOrderId))
+                await LogDebug($"--> GetPaymentInfo rejected untrusted paypalOrderId: {paypalOrderId}. CustomerId: {customer.Id}");
 
-            await ClearStoredPaymentReferencesAsync(customer, store);
+            await CleanupShippingSelectionSessionAsync(customer, store);
         }
 
         return request;
@@ -282,12 +282,12 @@ public partial class PayPalFastlaneCheckoutPlugin :
 
     public async Task<string> GetPaymentMethodDescriptionAsync()
     {
-        return await sn.GetResourceAsync("Plugins.MelveVo.PayPalFastlaneCheckout.PaymentMethodDescription");
+        return await _localizationService.GetResourceAsync("Plugins.MelveVo.PayPalFastlaneCheckout.PaymentMethodDescription");
     }
 
     public override string GetConfigurationPageUrl()
     {
-        return $"{sm.GetStoreLocation()}Admin/PayPalFastlaneCheckout/Configure";
+        return $"{_webHelper.GetStoreLocation()}Admin/PayPalFastlaneCheckoutSettings/Configure";
     }
 
     public Type GetPublicViewComponent()

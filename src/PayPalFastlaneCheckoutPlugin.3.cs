@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
 using Nop.Core.Caching;
-using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
@@ -17,7 +16,6 @@ using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
-using Nop.Web.Framework.Infrastructure;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Constants;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Helpers;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Logger;
@@ -101,6 +99,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
         await InstallLocaleResources.InstallAsync();
         await CleanupRemovedSettingsAndLocalesAsync();
         await base.InstallAsync();
+        await RestoreDefaultFriendlyNamesAsync();
     }
 
     /// <summary>
@@ -110,7 +109,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
     {
         await InstallLocaleResources.UnInstallAsync(PayPalFastlaneDefaults.AgentResource);
 
-        await RemovePluginDataAsync();
+        await ClearDefaultFriendlyNamesAsync();
 
         var settingService = EngineContext.Current.Resolve<ISettingService>();
         await settingService.DeleteSettingAsync<PayPalFastlaneCheckoutSettings>();
@@ -226,7 +225,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
         result.AuthorizationTransactionId = authorization.Id;
         result.AuthorizationTransactionResult = authorization.Status;
 
-        CachePaymentCharges(result, authorization.ProcessorResponse);
+        ApplyProcessorSignals(result, authorization.ProcessorResponse);
     }
 
     /// <summary>
@@ -253,7 +252,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
         result.CaptureTransactionId = capture.Id;
         result.CaptureTransactionResult = capture.Status;
 
-        CachePaymentCharges(result, capture.ProcessorResponse);
+        ApplyProcessorSignals(result, capture.ProcessorResponse);
     }
 
     private async Task CleanupShippingSelectionSessionAsync(Customer customer, Store store)

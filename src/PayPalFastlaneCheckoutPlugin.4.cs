@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Domain;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Services;
@@ -9,7 +8,6 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
@@ -68,9 +66,9 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
 
     private async Task DebugLogAsync(string message)
     {
-        if (!_debug || _logger == null)
+        if (!showDebugInfo || _log == null)
             return;
 
-        await _logger.LogMessageAsync(message);
+        await _log.LogMessageAsync(message);
     }
 }

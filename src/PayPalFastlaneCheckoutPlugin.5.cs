@@ -7,12 +7,12 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Stores;
-using Nop.Services.Cms;
 using Nop.Services.Common;
 using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
+using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Constants;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Services;
@@ -49,30 +49,30 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
 
         try
         {
-            if (_detailedLog)
+            if (showDebugInfo)
             {
-                await LogInformationAsync(
+                await LogDebug(
                     $"Processing PayPal payment. paypalOrderId={paypalOrderId}, orderTotal={processPaymentRequest.OrderTotal}");
             }
 
             string unableToProcessPayment = await _localizationService.GetResourceAsync(PluginPayPalFastlaneLocales.PaymentErrorLabel);
 
-            if (!await ValidatePayPalOrderForProcessingAsync(
+            if (!await HasFastlaneWebhookOrderConflictAsync(
                     customer,
-                    store.Id,
-                    paypalOrderId))
+                    paypalOrderId,
+                    store.Id))
             {
-                if (_detailedLog)
+                if (showDebugInfo)
                 {
-                    await LogInformationAsync(
+                    await LogDebug(
                         $"PayPal order validation failed. paypalOrderId={paypalOrderId}, customerId={customer.Id}");
                 }
 
                 throw new NopException(unableToProcessPayment);
             }
 
-            var (paypalAmount, paypalCurrencyCode) = await _payPalHelper.GetPayPalAmountAsync(processPaymentRequest.OrderTotal);
-            var fastlaneOrderResponse = await _payPalApiClient.GetOrderAsync(paypalOrderId);
+            var (paypalAmount, paypalCurrencyCode) = await _paypalService.GetPayPalAmountAsync(processPaymentRequest.OrderTotal);
+            var fastlaneOrderResponse = await _apiClient.GetOrderAsync(paypalOrderId);
             var purchaseUnit = fastlaneOrderResponse?.PurchaseUnits?.FirstOrDefault();
 
             if (fastlaneOrderResponse is null || purchaseUnit?.Amount is null)
@@ -83,9 +83,9 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
             if (!string.Equals(purchaseUnit.Amount.Value, paypalAmount, StringComparison.Ordinal)
                 || !string.Equals(purchaseUnit.Amount.CurrencyCode, paypalCurrencyCode, StringComparison.OrdinalIgnoreCase))
             {
-                if (_detailedLog)
+                if (showDebugInfo)
                 {
-                    await LogInformationAsync(
+                    await LogDebug(
                         $"PayPal order amount mismatch before capture. paypalAmount={purchaseUnit.Amount.Value}, currency={purchaseUnit.Amount.CurrencyCode}, nopAmount={paypalAmount}, currency={paypalCurrencyCode}");
                 }
 
@@ -95,11 +95,11 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
             bool usePaymentInstruction = string.Equals(fastlaneOrderResponse.Status, PayPalFastlaneCheckoutDefaults.OrderStatusApproved, StringComparison.OrdinalIgnoreCase)
                 && (purchaseUnit.Payments?.Captures?.Any() == true || purchaseUnit.Payments?.Authorizations?.Any() == true);
 
-            if (usePaymentInstruction && await IsPaymentAlreadyUsedAsync(purchaseUnit.Payments))
+            if (usePaymentInstruction && await HasFastlaneWebhookCaptureConflictAsync(purchaseUnit.Payments))
             {
-                if (_detailedLog)
+                if (showDebugInfo)
                 {
-                    await LogInformationAsync("PayPal payment is already used. paypalOrderId=" + paypalOrderId + ".");
+                    await LogDebug("PayPal payment is already used. paypalOrderId=" + paypalOrderId + ".");
                 }
 
                 throw new NopException(unableToProcessPayment);
@@ -109,8 +109,8 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
             FastlaneOrderResponse? afterActionResponse = usePaymentInstruction
                 ? fastlaneOrderResponse
                 : settings.TransactMode == TransactMode.Authorize
-                    ? await _payPalApiClient.AuthorizeOrderAsync(paypalOrderId, customRequestId)
-                    : await _payPalApiClient.CaptureOrderAsync(paypalOrderId, customRequestId);
+                    ? await _apiClient.AuthorizeOrderAsync(paypalOrderId, customRequestId)
+                    : await _apiClient.CaptureOrderAsync(paypalOrderId, customRequestId);
 
             paymentSource = afterActionResponse?.PaymentSource ?? fastlaneOrderResponse.PaymentSource;
 
@@ -126,12 +126,12 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
                     return (result, paymentSource);
                 }
 
-                await HandleAuthorizationAsync(result, authorization);
+                await PostProcessAuthorizationAsync(authorization, result);
 
-                if (_detailedLog)
+                if (showDebugInfo)
                 {
-                    await LogInformationAsync(
-                        $"PayPal authorization handled. paypalTransactionId={authorization.Id}, status={authorization.Status}, processorResponse=" + FormatProcessorResponse(authorization.ProcessorResponse, paymentSource));
+                    await LogDebug(
+                        $"PayPal authorization handled. paypalTransactionId={authorization.Id}, status={authorization.Status}, processorResponse=" + BuildPaymentSummary(authorization.ProcessorResponse, paymentSource));
                 }
             }
             else
@@ -145,37 +145,37 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
                     return (result, paymentSource);
                 }
 
-                await HandleCaptureAsync(result, capture);
+                await PostProcessCaptureAsync(capture, result);
 
-                if (_detailedLog)
+                if (showDebugInfo)
                 {
-                    await LogInformationAsync(
-                        $"PayPal capture handled. paypalTransactionId={capture.Id}, status={capture.Status}, processorResponse=" + FormatProcessorResponse(capture.ProcessorResponse, paymentSource));
+                    await LogDebug(
+                        $"PayPal capture handled. paypalTransactionId={capture.Id}, status={capture.Status}, processorResponse=" + BuildPaymentSummary(capture.ProcessorResponse, paymentSource));
                 }
             }
         }
         catch (PayPalApiException exception)
         {
-            if (_detailedLog)
+            if (showDebugInfo)
             {
-                await LogInformationAsync(
+                await LogDebug(
                     "PayPal exception. message=" + exception.Message + ", response=" + exception.ResponseContent);
             }
             result.AddError(exception.Message);
         }
         catch (NopException exception)
         {
-            if (_detailedLog)
+            if (showDebugInfo)
             {
-                await LogInformationAsync("PayPal exception. message=" + exception.Message);
+                await LogDebug("PayPal exception. message=" + exception.Message);
             }
             result.AddError(exception.Message);
         }
         catch (Exception exception)
         {
-            if (_detailedLog)
+            if (showDebugInfo)
             {
-                await LogInformationAsync(
+                await LogDebug(
                     "PayPal exception. message=" + exception.Message + ", stackTrace=" + exception.StackTrace);
             }
             await _logger.ErrorAsync("PayPal error: " + exception.Message, exception);
@@ -183,5 +183,10 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
         }
 
         return (result, paymentSource);
+    }
+
+    private async Task<string> GetPaymentErrorMessageAsync()
+    {
+        return await _localizationService.GetResourceAsync(PluginPayPalFastlaneLocales.PaymentErrorLabel);
     }
 }

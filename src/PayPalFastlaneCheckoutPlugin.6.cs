@@ -43,12 +43,12 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
             if (string.IsNullOrWhiteSpace(paymentToken))
                 throw new NopException(await _localizationService.GetResourceAsync("Plugins.Misc.PayPalFastlaneCheckout.PaymentTokenMissing") ?? "");
 
-            if (_debugMode)
-                await LogDebugAsync($"Payment token: {paymentToken.Length} chars");
+            if (showDebugInfo)
+                await LogDebug($"Payment token: {paymentToken.Length} chars");
 
-            var response = await _fastlaneService.CreatePaymentAsync(processPaymentRequest, paymentToken);
-            if (_debugMode)
-                await LogDebugAsync($"Created Payment: {response.Id}, Status: {response.Status}");
+            var response = await _paypalService.CreatePaymentAsync(processPaymentRequest, paymentToken);
+            if (showDebugInfo)
+                await LogDebug($"Created Payment: {response.Id}, Status: {response.Status}");
 
             paymentSource = response.PaymentSource;
 
@@ -59,7 +59,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
 
                 if (authorization is null)
                 {
-                    var authorizedOrder = await _payPalApiService.AuthorizeOrderAsync(response.Id!);
+                    var authorizedOrder = await _apiClient.AuthorizeOrderAsync(response.Id!);
                     authorization = authorizedOrder?.PurchaseUnits?.FirstOrDefault()?.Payments?.Authorizations?
                         .FirstOrDefault();
                     paymentSource = authorizedOrder?.PaymentSource ?? paymentSource;
@@ -67,11 +67,11 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
 
                 if (authorization is not null)
                 {
-                    await ApplyAuthorizationToOrder(result, authorization);
+                    await PostProcessAuthorizationAsync(authorization, result);
 
-                    if (_debugMode)
-                        await LogDebugAsync(
-                            $"Authorized: {authorization.Id}, Status: {authorization.Status}, Processor: " + GetPSID(authorization.ProcessorResponse, paymentSource));
+                    if (showDebugInfo)
+                        await LogDebug(
+                            $"Authorized: {authorization.Id}, Status: {authorization.Status}, Processor: " + BuildPaymentSummary(authorization.ProcessorResponse, paymentSource));
                 }
                 else
                     result.AddError("The authorization was not found in the PayPal response.");
@@ -83,7 +83,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
 
                 if (capture is null)
                 {
-                    var capturedOrder = await _payPalApiService.CaptureOrderAsync(response.Id!);
+                    var capturedOrder = await _apiClient.CaptureOrderAsync(response.Id!);
                     capture = capturedOrder?.PurchaseUnits?.FirstOrDefault()?.Payments?.Captures?
                         .FirstOrDefault();
                     paymentSource = capturedOrder?.PaymentSource ?? paymentSource;
@@ -91,11 +91,11 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
 
                 if (capture is not null)
                 {
-                    await ApplyCaptureToOrder(result, capture);
+                    await PostProcessCaptureAsync(capture, result);
 
-                    if (_debugMode)
-                        await LogDebugAsync(
-                            $"Captured: {capture.Id}, Status: {capture.Status}, Processor: " + GetPSID(capture.ProcessorResponse, paymentSource));
+                    if (showDebugInfo)
+                        await LogDebug(
+                            $"Captured: {capture.Id}, Status: {capture.Status}, Processor: " + BuildPaymentSummary(capture.ProcessorResponse, paymentSource));
                 }
                 else
                     result.AddError("The capture was not found in the PayPal response.");
@@ -103,24 +103,24 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
         }
         catch (PayPalApiException ex)
         {
-            if (_debugMode)
-                await LogDebugAsync(
+            if (showDebugInfo)
+                await LogDebug(
                     $"Error: {ex.Message}{Environment.NewLine}Response: {ex.ResponseContent}");
             result.AddError(ex.Message);
         }
         catch (NopException ex)
         {
-            if (_debugMode)
-                await LogDebugAsync($"Error: {ex.Message}");
+            if (showDebugInfo)
+                await LogDebug($"Error: {ex.Message}");
             result.AddError(ex.Message);
         }
         catch (Exception ex)
         {
-            if (_debugMode)
-                await LogDebugAsync(
+            if (showDebugInfo)
+                await LogDebug(
                     $"Error: {ex.Message}{Environment.NewLine}Stack: {ex.StackTrace}");
             await _logger.ErrorAsync($"Unexpected error: {ex.Message}", ex);
-            result.AddError(await GetUnexpectedErrorMessageAsync());
+            result.AddError(await GetPaymentErrorMessageAsync());
         }
 
         return (result, paymentSource);

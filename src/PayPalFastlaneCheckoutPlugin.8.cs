@@ -2,19 +2,16 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 using Nop.Core;
-using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Infrastructure;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Logger;
-using Nop.Services.Cms;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.Tax;
-using Nop.Web.Framework.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,7 +24,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
     /// </summary>
     public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPaymentMethod
     {
-        public override async Task InstallAsync()
+        private async Task CleanupRemovedSettingsAndLocalesAsync()
         {
             await InstallLocaleResources.UpdateAsync();
             var settingService = EngineContext.Current.Resolve<ISettingService>();

@@ -1,10 +1,7 @@
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Helpers;
-using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Helpers.Constants;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Logger;
-using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Common;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane;
-using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.PageModel;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Services;
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
@@ -180,18 +177,6 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
             return $"AVS: {processorResponse?.AvsCode}; CVV: {processorResponse?.CvvCode}; " +
                 $"Code: {processorResponse?.ResponseCode}; Source: {PaymentDetailsHelper.GetSourceName(paymentSource)}";
         }
-
-        private async Task AutoCaptureAsync(ProcessPaymentResult result, AuthorizationDetail authorization)
-        {
-            if (!authorization.CanAutoCapture)
-                return;
-
-            result.CaptureTransactionId = authorization.Id;
-            result.CaptureTransactionResult = authorization.Status;
-            result.NewPaymentStatus = PaymentStatus.Authorized;
-
-            await Task.CompletedTask;
-        }
         #endregion
 
         #region Methods
@@ -231,8 +216,8 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
 
             // Execute payment flow
             var (result, paymentSource) = !string.IsNullOrWhiteSpace(paypalOrderId)
-                ? await ProcessExistingOrderAsync(paypalOrderId, processPaymentRequest, customer, store, settings)
-                : await CreateNewOrderAsync(processPaymentRequest, customer, store, settings);
+                ? await ProcessPaymentAsync(paypalOrderId, processPaymentRequest, customer, store, settings)
+                : await ProcessPaymentAsync(customer, store, processPaymentRequest, settings);
 
             // Apply additional payment details (AVS, CVV, authorization expiration time, etc)
             if (result.Success)
@@ -240,6 +225,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
                 try
                 {
                     await ApplyPaymentDetailsAsync(processPaymentRequest, result, paymentSource, customer, store);
+                    await PostProcessIsCompletedPaymentAsync(processPaymentRequest, paymentSource, result, customer, store);
                 }
                 catch (Exception exc)
                 {
@@ -271,110 +257,8 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
             await _genericAttributeService.SaveAttributeAsync<string>(
                 customer,
                 PayPalFastlaneDefaults.PaypalOrderId,
-                store.Id,
-                null);
-        }
-
-        /// <summary>
-        /// Taking an existing PayPal order, create an authorization, and then capture it (Fastlane flow)
-        /// </summary>
-        /// <param name="paypalOrderId">PayPal order identifier</param>
-        /// <param name="processPaymentRequest">Payment info</param>
-        /// <param name="customer">Customer</param>
-        /// <param name="store">Store</param>
-        /// <param name="settings">Settings</param>
-        /// <returns>Process payment result</returns>
-        private async Task<(ProcessPaymentResult result, PaymentSourceResponse? paymentSource)> ProcessExistingOrderAsync(
-            string? paypalOrderId,
-            ProcessPaymentRequest processPaymentRequest,
-            Customer customer,
-            Store store,
-            PayPalFastlaneCheckoutSettings settings)
-        {
-            var result = new ProcessPaymentResult { NewPaymentStatus = PaymentStatus.Pending };
-
-            if (showDebugInfo)
-                await LogDebug($"ProcessPayment (Fastlane). CustomerId: {customer.Id}, StoreId: {store.Id}, PayPal Order: {paypalOrderId}");
-
-            string? generatedOrderId = null;
-            var addOrderId = string.IsNullOrWhiteSpace(paypalOrderId);
-
-            if (addOrderId)
-            {
-                generatedOrderId = await GenerateFastlaneOrderAsync();
-                paypalOrderId = generatedOrderId;
-            }
-
-            if (string.IsNullOrWhiteSpace(paypalOrderId))
-            {
-                result.AddError($"{paypalOrderId} order with generated PayPal Order ID was not found.");
-                return (result, null);
-            }
-
-            if (addOrderId && !string.IsNullOrWhiteSpace(generatedOrderId))
-            {
-                await _genericAttributeService.SaveAttributeAsync<string>(
-                customer,
-                PayPalFastlaneDefaults.PaypalOrderId,
-                store.Id,
-                generatedOrderId);
-            }
-
-            var (orderTotalInCurrentCurrency, customerCurrencyCode) = await _paypalService.ConvertOrderAmountAsync(
-                processPaymentRequest.OrderTotal,
-                settings.SupportMultiCurrency);
-
-            // Payment instructions
-            var paymentInstruction = new PaymentInstruction()
-            {
-                PlatformFees = [
-                    new PlatformFee()
-                    {
-                        Amount = new Amount()
-                        {
-                            CurrencyCode = customerCurrencyCode?.CurrencyCode,
-                            Value = orderTotalInCurrentCurrency.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture),
-                        }
-                    }
-                ],
-                DisbursementMode = PayPalFastlaneDefaults.Instant,
-            };
-
-            var authorizeRequest = new AuthorizeOrderRequest(
-                PaymentSource: null,
-                PaymentInstruction: paymentInstruction
-            );
-
-            var authorization = await _apiClient.AuthorizeOrderAsync(paypalOrderId!, authorizeRequest);
-
-            if (showDebugInfo)
-                await LogDebug(authorization.Id + ' ' + authorization.Status);
-
-            await AutoCaptureAsync(result, authorization);
-
-            return (result, null);
-        }
-
-        /// <summary>
-        /// Create new PayPal order and capture the payment immediately (Fastlane flow)
-        /// </summary>
-        /// <param name="processPaymentRequest">Payment info</param>
-        /// <param name="customer">Customer</param>
-        /// <param name="store">Store</param>
-        /// <param name="settings">Settings</param>
-        /// <returns>Process payment result</returns>
-        private async Task<(ProcessPaymentResult result, PaymentSourceResponse? paymentSource)> CreateNewOrderAsync(
-            ProcessPaymentRequest processPaymentRequest,
-            Customer customer,
-            Store store,
-            PayPalFastlaneCheckoutSettings settings)
-        {
-            return await ProcessExistingOrderAsync(
-                    null,
-                    processPaymentRequest,
-                    customer,
-                    store,
-                    settings);
+                null,
+                store.Id);
         }
 
         /// <summary>
@@ -478,14 +362,6 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
             }
 
             return true;
-        }
-
-        /// <summary>
-        /// Generate an order from a generated Fastlane UUID
-        /// </summary>
-        private async Task<string> GenerateFastlaneOrderAsync()
-        {
-            return await Task.FromResult(Guid.NewGuid().ToString());
         }
         #endregion
 

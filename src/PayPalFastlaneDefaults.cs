@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The payment token.
         /// </value>
-        public static string PaymentToken => "";
+        public static string PaymentToken => "PayPalFastlane.PaymentToken";
 
         /// <summary>
         /// The payment token form field
@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The payment token form field.
         /// </value>
-        public static string PaymentTokenFormField => "";
+        public static string PaymentTokenFormField => "paypalfastlane_payment_token";
 
         /// <summary>
         /// The paypal order identifier
@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The paypal order identifier.
         /// </value>
-        public static string PaypalOrderId => "";
+        public static string PaypalOrderId => "PayPalFastlane.PayPalOrderId";
 
         /// <summary>
         /// The paypal order identifier form field
@@ -37,7 +37,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The paypal order identifier form field.
         /// </value>
-        public static string PaypalOrderIdFormField => "";
+        public static string PaypalOrderIdFormField => "paypalfastlane_paypal_order_id";
 
         /// <summary>
         /// The created pay pal order identifier
@@ -45,7 +45,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The created pay pal order identifier.
         /// </value>
-        public static string CreatedPayPalOrderId => "";
+        public static string CreatedPayPalOrderId => "PayPalFastlane.CreatedPayPalOrderId";
 
         /// <summary>
         /// The pay pal order identifier pattern
@@ -53,7 +53,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The pay pal order identifier pattern.
         /// </value>
-        public static string PayPalOrderIdPattern => "";
+        public static string PayPalOrderIdPattern => "^[A-Z0-9]{17}$";
 
         /// <summary>
         /// The funding source form field
@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The funding source form field.
         /// </value>
-        public static string FundingSourceFormField => "";
+        public static string FundingSourceFormField => "paypalfastlane_funding_source";
 
         /// <summary>
         /// The selected funding source
@@ -69,7 +69,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The selected funding source.
         /// </value>
-        public static string SelectedFundingSource => "";
+        public static string SelectedFundingSource => "PayPalFastlane.SelectedFundingSource";
 
         /// <summary>
         /// The contact email
@@ -77,7 +77,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The contact email.
         /// </value>
-        public static string ContactEmail => "";
+        public static string ContactEmail => "PayPalFastlane.ContactEmail";
 
         /// <summary>
         /// The suspend address cleanup key
@@ -85,7 +85,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The suspend address cleanup key.
         /// </value>
-        public static string SuspendAddressCleanupKey => "";
+        public static string SuspendAddressCleanupKey => "PayPalFastlane.SuspendAddressCleanup";
 
         /// <summary>
         /// The paypal order identifier custom value
@@ -93,7 +93,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The paypal order identifier custom value.
         /// </value>
-        public static string PaypalOrderIdCustomValue => "";
+        public static string PaypalOrderIdCustomValue => "PayPal order ID";
 
         /// <summary>
         /// The AVS result custom value
@@ -101,7 +101,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The AVS result custom value.
         /// </value>
-        public static string AvsResultCustomValue => "";
+        public static string AvsResultCustomValue => "AVS result";
 
         /// <summary>
         /// The CVV2 result custom value
@@ -109,7 +109,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The CVV2 result custom value.
         /// </value>
-        public static string Cvv2ResultCustomValue => "";
+        public static string Cvv2ResultCustomValue => "CVV2 result";
 
         /// <summary>
         /// The paid with custom value
@@ -117,7 +117,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The paid with custom value.
         /// </value>
-        public static string PaidWithCustomValue => "";
+        public static string PaidWithCustomValue => "Paid with";
 
         /// <summary>
         /// The payer account custom value
@@ -125,7 +125,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The payer account custom value.
         /// </value>
-        public static string PayerAccountCustomValue => "";
+        public static string PayerAccountCustomValue => "Payer account";
 
         /// <summary>
         /// The funding pay pal
@@ -133,35 +133,35 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The funding pay pal.
         /// </value>
-        public static string FundingPayPal => "";
+        public const string FundingPayPal = "paypal";
         /// <summary>
         /// The funding venmo
         /// </summary>
         /// <value>
         /// The funding venmo.
         /// </value>
-        public static string FundingVenmo => "";
+        public const string FundingVenmo = "venmo";
         /// <summary>
         /// The funding pay later
         /// </summary>
         /// <value>
         /// The funding pay later.
         /// </value>
-        public static string FundingPayLater => "";
+        public const string FundingPayLater = "paylater";
         /// <summary>
         /// The funding apple pay
         /// </summary>
         /// <value>
         /// The funding apple pay.
         /// </value>
-        public static string FundingApplePay => "";
+        public const string FundingApplePay = "applepay";
         /// <summary>
         /// The funding google pay
         /// </summary>
         /// <value>
         /// The funding google pay.
         /// </value>
-        public static string FundingGooglePay => "";
+        public const string FundingGooglePay = "googlepay";
 
         /// <summary>
         /// The funding sources
@@ -231,6 +231,37 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// </value>
         public static string[] CurrenciesWithoutDecimals => ["HUF", "JPY", "TWD"];
 
+        public const string FundingCard = "card";
+
+        public const string FundingCredit = "credit";
+
+        public static string AmountFormatInteger => "0";
+
+        public static string AmountFormatTwoDecimals => "0.00";
+
+        public const string AuthorizationAuthorizedStatus = "CREATED";
+
+        public const string AuthorizationCapturedStatus = "CAPTURED";
+
+        public const string CapturedStatus = "COMPLETED";
+
+        public const string RefusedStatus = "PENDING";
+
+        public static string PayPalUserActionPayNow => "PAY_NOW";
+
+        public static string PayPalPaymentMethodPreferenceUnrestricted => "UNRESTRICTED";
+
+        public static string WebhookEventName => "*";
+
+        public static string IsProcessedPaypalCustomer => "PayPalFastlane.IsProcessedCustomer";
+
+        public static string PAYMENT_INFO_PATH => "PaymentInfo";
+
+        /// <summary>
+        /// Prefix of the plugin's locale resources
+        /// </summary>
+        public static string AgentResource => "Plugins.MelveVo.PayPalFastlaneCheckout.";
+
         #region Reconciliation adjustment
 
         /// <summary>
@@ -239,7 +270,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The name of the adjustment item.
         /// </value>
-        public static string AdjustmentItemName => "";
+        public static string AdjustmentItemName => "Rounding adjustment";
 
         /// <summary>
         /// Gets the adjustment item description.
@@ -247,7 +278,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <value>
         /// The adjustment item description.
         /// </value>
-        public static string AdjustmentItemDescription => "";
+        public static string AdjustmentItemDescription => "Adjustment for the difference between the items and the order total";
 
         /// <summary>
         /// The maximum length of an item field

@@ -17,7 +17,6 @@ using Nop.Services.Directory;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
-using Nop.Services.Shipping.Tracking;
 using Nop.Services.Tax;
 using Nop.Web.Factories;
 using Nop.Web.Framework.Components;

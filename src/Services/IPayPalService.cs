@@ -13,14 +13,14 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Services
     public interface IPayPalService
     {
         Task<FastlaneOrderResponse> CreatePaymentAsync(ProcessPaymentRequest processPaymentRequest, string paymentToken);
-        Task<(FastlaneOrderResponse createdOrder, string errorMessage, string debugId)> CreateOrderForButtonsAsync(
+        Task<(FastlaneOrderResponse Order, string PayPalOrderTotalValue, string PayPalOrderTotalCurrencyCode)> CreateOrderForButtonsAsync(
             Customer customer,
             Store store,
             IList<ShoppingCartItem> cart,
             string fundingSource,
             bool useRewardPoints,
             string payerEmail = null);
-        Task<(string currency, string value)> GetPayPalAmountAsync(decimal amountInPrimaryCurrency);
+        Task<(string Value, string CurrencyCode)> GetPayPalAmountAsync(decimal amountInPrimaryCurrency);
         Task<(decimal amount, Currency currency)> ConvertAmountAsync(decimal oldamount, bool supportMultiCurrency, string customerCurrencyCode);
         Task<(decimal amount, Currency currency)> ConvertOrderAmountAsync(decimal oldamount, bool supportMultiCurrency, Order order);
     }

@@ -8,7 +8,7 @@ public static class PayPalSdkUrlBuilder
     public static string Build(PayPalFastlaneCheckoutSettings settings, string currencyCode, bool includeFastlane)
     {
         const string paypalSdkBaseUrl = "https://www.paypal.com/sdk/js";
-        var baseUrl = settings.UseSandbox ? $"{paypalSdkBaseUrl}?debug=true" : paypalSdkBaseUrl;
+        var baseUrl = paypalSdkBaseUrl;
         var components = new List<string> { "buttons", "funding-eligibility" };
 
         if (includeFastlane)
@@ -51,7 +51,7 @@ public static class PayPalSdkUrlBuilder
         {
             ["client-id"] = settings.ClientId ?? string.Empty,
             ["components"] = string.Join(',', components),
-            ["intent"] = settings.TransactMode == PayPalTransactMode.CaptureNow ? "capture" : "authorize"
+            ["intent"] = settings.TransactMode == TransactMode.AuthorizeAndCapture ? "capture" : "authorize"
         };
 
         if (!string.IsNullOrWhiteSpace(currencyCode))

@@ -52,7 +52,7 @@ public class ShippingOptionsCacheService : IShippingOptionsCacheService
         _settings = settings;
     }
 
-    public async Task<(GetShippingOptionResponse response, string cacheKeyPrefix)> GetShippingOptionsAsync(
+    public async Task<(GetShippingOptionResponse ShippingOptions, string CacheKey)> GetShippingOptionsAsync(
         IList<ShoppingCartItem> cart,
         Address shippingAddress,
         Customer customer,

@@ -3,7 +3,6 @@ using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Customers;
 using Nop.Services;
-using Nop.Services.Caching;
 using Nop.Services.Customers;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
@@ -22,7 +21,7 @@ public class ModelCacheEventConsumer
 
     public const string CLIENT_TOKEN = "MelveVo.PayPalFastlaneCheckout.ClientToken-{0}-{1}-{2}-{3}";
     public const string ACCESS_TOKEN = "MelveVo.PayPalFastlaneCheckout.AccessToken-{0}-{1}-{2}";
-    public static CacheKey THEMES_PATH_CacheKey => new("fox.paypalfastlane.themespath");
+    public static CacheKey THEMES_PATH_CacheKey => new("fox.paypalfastlane.themespath.{0}-{1}");
     public static CacheKey CLIENT_TOKEN_CacheKey => new(CLIENT_TOKEN);
     public static CacheKey ACCESS_TOKEN_CacheKey => new(ACCESS_TOKEN);
     public const string SHIPPING_OPTIONS_PREFIX = "MelveVo.PayPalFastlaneCheckout.ShippingOptions";
