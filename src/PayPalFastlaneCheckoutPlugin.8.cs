@@ -77,7 +77,6 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
                [
                     "PayPalFastlaneCheckoutSettings.EnableReferrerHeader",
                     "PayPalFastlaneCheckoutSettings.EnablePayPalCredit",
-                    "PayPalFastlaneCheckoutSettings.EnableGooglePay",
                     "PayPalFastlaneCheckoutSettings.EnableGooglePayOnCategoryPage",
                     "PayPalFastlaneCheckoutSettings.EnableGooglePayOnShoppingCartPage",
                     "PayPalFastlaneCheckoutSettings.GooglePayMerchantId",

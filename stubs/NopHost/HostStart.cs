@@ -7,6 +7,7 @@ using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Mvc.Razor.RuntimeCompilation;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Http;
 using Newtonsoft.Json;
@@ -96,7 +97,7 @@ public sealed class HostStart : IAsyncDisposable
         else
             builder.WebHost.UseUrls(hostUrl);
         var services = builder.Services;
-        services.AddNopStandIn().AddNopWebStandIn();
+        services.AddNopStandIn().AddNopWebStandIn().AddNopCheckoutStandIn();
         services.AddDistributedMemoryCache();
         services.AddSession(o => { o.Cookie.Name = ".Nop.Session"; o.Cookie.IsEssential = true; o.IdleTimeout = TimeSpan.FromHours(2); });
         services.AddAntiforgery(o => o.Cookie.Name = ".Nop.Antiforgery");
@@ -114,6 +115,8 @@ public sealed class HostStart : IAsyncDisposable
             var types = assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract).ToList();
             descriptor.PluginType = types.FirstOrDefault(typeof(IPlugin).IsAssignableFrom);
             mvc.AddApplicationPart(assembly);
+            // its views compile at run time against its assembly
+            services.Configure<MvcRazorRuntimeCompilationOptions>(o => o.AdditionalReferencePaths.Add(assembly.Location));
             startups.AddRange(types.Where(typeof(INopStartup).IsAssignableFrom).Select(t => (INopStartup)Activator.CreateInstance(t)!));
             routeProviders.AddRange(types.Where(typeof(IRouteProvider).IsAssignableFrom).Select(t => (IRouteProvider)Activator.CreateInstance(t)!));
             foreach (var type in types)
@@ -137,6 +140,7 @@ public sealed class HostStart : IAsyncDisposable
             startup.Configure(app);
         foreach (var provider in routeProviders.OrderByDescending(p => p.Priority))
             provider.RegisterRoutes(app);
+        app.MapNopCheckoutStandIn();
         app.MapControllerRoute("areaRoute", "{area:exists}/{controller=Home}/{action=Index}/{id?}");
         // the host's named routes that plug-ins redirect to
         app.MapControllerRoute("Homepage", "", new { controller = "Home", action = "Index" });

@@ -8,6 +8,7 @@ using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Stores;
 using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
@@ -43,11 +44,14 @@ namespace NopHost
 namespace NopHost.Areas.Admin
 {
     [Area("Admin")]
-    public class HomeController : HostPage
+    public class HomeController(IRepository<Store> stores) : HostPage
     {
         public IActionResult Index() => Page("Administration",
             "<ul><li><a href=\"/Admin/Plugin/List\">Plugins</a></li><li><a href=\"/Admin/Order/List\">Orders</a></li>" +
-            "<li><a href=\"/Admin/Common/Warnings\">System warnings</a></li></ul>");
+            "<li><a href=\"/Admin/Common/Warnings\">System warnings</a></li>" +
+            "<li><a href=\"/Admin/PayPalFastlaneCheckoutSettings/Configure\">PayPal Fastlane Checkout settings</a></li>" +
+            "<li>Store scope: <a href=\"/Admin/Setting/ChangeStoreScopeConfiguration?storeid=0\">all stores</a>" +
+            string.Concat(stores.Table.Select(s => $" | <a href=\"/Admin/Setting/ChangeStoreScopeConfiguration?storeid={s.Id}\">{E(s.Name)}</a>")) + "</li></ul>");
     }
 
     [Area("Admin")]
@@ -153,6 +157,17 @@ namespace NopHost.Areas.Admin
             if (errors.Count == 0)
                 notifications.SuccessNotification($"The order has been {done}.");
             return RedirectToAction("Edit", new { id });
+        }
+    }
+
+    // the admin's store-scope chooser (0 = all stores), kept in the session
+    [Area("Admin")]
+    public class SettingController(IStoreContext storeContext) : HostPage
+    {
+        public async Task<IActionResult> ChangeStoreScopeConfiguration(int storeid, string returnUrl = "")
+        {
+            await storeContext.SetActiveStoreScopeConfigurationAsync(storeid);
+            return LocalRedirect(string.IsNullOrEmpty(returnUrl) ? "/Admin" : returnUrl);
         }
     }
 

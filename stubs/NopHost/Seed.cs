@@ -31,7 +31,10 @@ static class Seed
         }
 
         var store = await Add(new Store { Name = "Stand-in store", Url = HostStart.StoreUrl });
-        await Add(new Language { Name = "English", LanguageCulture = "en-US" });
+        var english = await Add(new Language { Name = "English", LanguageCulture = "en-US" });
+        // the host's own texts that plug-ins read
+        foreach (var (name, value) in HostResources)
+            await Add(new LocaleStringResource { LanguageId = english.Id, ResourceName = name, ResourceValue = value });
         var usd = await Add(new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1, DisplayLocale = "en-US", DisplayOrder = 1 });
         await Add(new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 0.9m, DisplayLocale = "de-DE", DisplayOrder = 2 });
 
@@ -85,6 +88,19 @@ static class Seed
             }, store.Id);
         await FillCartAsync(services);
     }
+
+    static readonly (string, string)[] HostResources =
+    [
+        ("Admin.Plugins.Saved", "The plugin settings have been saved."),
+        ("Checkout.Cart.RequiresProducts", "Your shopping cart is empty."),
+        ("Payment.CouldNotLoadOrderTotal", "The order total could not be loaded."),
+        ("Payment.CouldNotLoadOrderTotalIsZero", "The order total is zero: there is nothing to pay."),
+        ("Address.Fields.FirstName", "First name"), ("Address.Fields.LastName", "Last name"), ("Address.Fields.Email", "Email"),
+        ("Address.Fields.Company", "Company"), ("Address.Fields.Country", "Country"), ("Address.Fields.StateProvince", "State / province"),
+        ("Address.Fields.County", "County / region"), ("Address.Fields.City", "City"), ("Address.Fields.Address1", "Address 1"),
+        ("Address.Fields.Address2", "Address 2"), ("Address.Fields.ZipPostalCode", "Zip / postal code"),
+        ("Address.Fields.PhoneNumber", "Phone number"), ("Address.Fields.FaxNumber", "Fax number")
+    ];
 
     // The shopper's cart: two T-shirts and a mug (whatever it held before is removed).
     public static async Task<int> FillCartAsync(IServiceProvider services)

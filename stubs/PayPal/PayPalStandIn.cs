@@ -10,6 +10,8 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using static PayPal.StandIn.PayPalStandIn;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PayPalFastlaneCheckout.Tests")] // tests read the stored orders
+
 namespace PayPal.StandIn;
 
 public static class PayPalStandIn
