@@ -7,12 +7,10 @@ using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Data;
-using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
-using Nop.Services.Stores;
 using Xunit;
 
 namespace PayPalFastlaneCheckout.Tests;
@@ -62,16 +60,12 @@ public class PaymentJobsTests(HostFixture host) : IClassFixture<HostFixture>
         return await host.Client.GetStringAsync(response.Headers.Location);
     }
 
-    // what the checkout's "createpaypalorder" does: a PayPal button order for the cart, kept as this customer's
-    Task<string> CreateButtonOrderAsync() => host.InScopeAsync(async sp =>
+    // the checkout's "createpaypalorder": a PayPal button order for the cart, kept as the one this customer may pay with
+    async Task<string> CreateButtonOrderAsync()
     {
-        var customer = await sp.GetRequiredService<ICustomerService>().GetCustomerByIdAsync(1);
-        var store = await sp.GetRequiredService<IStoreService>().GetStoreByIdAsync(1);
-        var cart = await sp.GetRequiredService<IShoppingCartService>().GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
-        var (order, _, _) = await sp.GetRequiredService<IPayPalService>().CreateOrderForButtonsAsync(customer, store, cart, "paypal", false);
-        await sp.GetRequiredService<IGenericAttributeService>().SaveAttributeAsync(customer, PayPalFastlaneDefaults.CreatedPayPalOrderId, order.Id, store.Id);
-        return order.Id;
-    });
+        var response = await host.PostFormAsync("paypalfastlanecheckout/createpaypalorder", new Dictionary<string, string> { ["fundingSource"] = "paypal" });
+        return System.Text.Json.Nodes.JsonNode.Parse(await response.Content.ReadAsStringAsync())!["orderId"]!.GetValue<string>();
+    }
 
     Task<HttpResponseMessage> PayWithButtonOrderAsync(string payPalOrderId) => host.PostFormAsync(PaymentInfo, new Dictionary<string, string>
     {
@@ -125,7 +119,7 @@ public class PaymentJobsTests(HostFixture host) : IClassFixture<HostFixture>
         Assert.Contains("The view &#x27;Components/PayPalFastlanePaymentInfo//Views/PaymentInfo.cshtml&#x27; was not found", untrusted);
     }
 
-    [Fact] // job 11 (declined capture): a card token pays the cart; a declined capture places no order
+    [Fact] // job 11 (declined capture): a card token pays the cart; a declined capture places no order, a pending one an unpaid order
     public async Task CardToken_CreatesCapturesAndRecordsTheOrder()
     {
         await SettingsAsync(TransactMode.AuthorizeAndCapture);
@@ -151,12 +145,15 @@ public class PaymentJobsTests(HostFixture host) : IClassFixture<HostFixture>
         Assert.Equal(HttpStatusCode.OK, declined.StatusCode);
         Assert.Contains("The capture was declined - [DECLINED]", await declined.Content.ReadAsStringAsync());
         Assert.Equal(before, OrderCount);
+
+        // a capture PayPal still holds (PENDING) places the order, unpaid
+        Assert.Equal(PaymentStatus.Pending, (await PayByCardAsync("pending")).PaymentStatus);
     }
 
     [Fact] // job 12 (mismatched order, payment already used): a button order made for this customer, approved, is captured
     public async Task ButtonOrder_IsCheckedThenCaptured()
     {
-        await SettingsAsync(TransactMode.AuthorizeAndCapture);
+        await SettingsAsync(TransactMode.AuthorizeAndCapture, s => s.Enable = true);
         await host.FillCartAsync();
         var mismatched = await CreateButtonOrderAsync();
         await host.ApproveAsync(mismatched);
