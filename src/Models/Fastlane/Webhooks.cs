@@ -6,9 +6,6 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane;
 
 public class WebhookEvent
 {
-    [JsonProperty("id")] public string Id { get; set; }
-    [JsonProperty("create_time")] public string CreateTime { get; set; }
-    [JsonProperty("event_type")] public string EventType { get; set; }
     [JsonProperty("resource_type")] public string ResourceType { get; set; }
 }
 
