@@ -55,7 +55,14 @@ public class PayPalFastlaneCheckoutActionFilter : IAsyncActionFilter
         {
             var settings = context.HttpContext.RequestServices.GetRequiredService<PayPalFastlaneCheckoutSettings>();
             if (settings.Enable)
-                context.Result = new RedirectToRouteResult(PayPalFastlaneCheckoutDefaults.CheckoutRouteName, null);
+            {
+                var showShoppingCart = await context.HttpContext.Session.GetAsync<bool>(PayPalFastlaneCheckoutDefaults.ShowShoppingCart);
+
+                await context.HttpContext.Session.RemoveAsync(PayPalFastlaneCheckoutDefaults.ShowShoppingCart);
+
+                if (!showShoppingCart)
+                    context.Result = new RedirectToRouteResult(PayPalFastlaneCheckoutDefaults.CheckoutRouteName, null);
+            }
         }
         else if (isCheckoutPaymentInfo && actionName.Equals("PaymentInfo", StringComparison.OrdinalIgnoreCase))
         {

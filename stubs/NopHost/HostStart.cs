@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc.Razor.RuntimeCompilation;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Http;
 using Newtonsoft.Json;
 using Nop.Core.Configuration;
@@ -65,7 +66,7 @@ public sealed class HostStart : IAsyncDisposable
             routing.InMemory[routing.PayPal.Authority] = start.PayPal.GetTestServer().CreateHandler();
             routing.InMemory[new Uri(licenceUrl).Authority] = start.Licence.GetTestServer().CreateHandler();
         }
-        await start.InstallAsync();
+        await start.InstallAsync(hostUrl.Split(';')[0].TrimEnd('/') + "/");
         await start.Host.StartAsync();
         if (inMemory)
             routing.InMemory[new Uri(StoreUrl).Authority] = start.Host.GetTestServer().CreateHandler();
@@ -134,6 +135,9 @@ public sealed class HostStart : IAsyncDisposable
         var app = builder.Build();
         app.UseDeveloperExceptionPage();
         app.UseSession();
+        // the plug-ins' own static files (logos), as nopCommerce serves them
+        if (Directory.Exists(pluginsDir))
+            app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(pluginsDir), RequestPath = "/Plugins" });
         app.Use(Notifications);
         app.UseRouting();
         foreach (var startup in startups.OrderBy(s => s.Order))
@@ -162,13 +166,13 @@ public sealed class HostStart : IAsyncDisposable
             ?? AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.Combine(dir, fileName));
     }
 
-    // Seeds the store and installs every plug-in on first start (the state is in memory: every start is a first one).
-    async Task InstallAsync()
+    // Seeds the store (its URL: the address the host listens on) and installs every plug-in on first start (the state is in memory: every start is a first one).
+    async Task InstallAsync(string storeUrl)
     {
         EngineContext.Current.Initialize(Host.Services);
         var pluginService = Host.Services.GetRequiredService<IPluginService>();
         using (EngineContext.Current.BeginScope())
-            await Seed.RunAsync(EngineContext.Current.CurrentProvider);
+            await Seed.RunAsync(EngineContext.Current.CurrentProvider, storeUrl);
         foreach (var descriptor in Plugins)
         {
             pluginService.RegisterPlugin(descriptor);

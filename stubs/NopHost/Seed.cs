@@ -22,7 +22,7 @@ namespace NopHost;
 
 static class Seed
 {
-    public static async Task RunAsync(IServiceProvider services)
+    public static async Task RunAsync(IServiceProvider services, string storeUrl)
     {
         async Task<T> Add<T>(T entity) where T : BaseEntity
         {
@@ -30,7 +30,7 @@ static class Seed
             return entity;
         }
 
-        var store = await Add(new Store { Name = "Stand-in store", Url = HostStart.StoreUrl });
+        var store = await Add(new Store { Name = "Stand-in store", Url = storeUrl });
         var english = await Add(new Language { Name = "English", LanguageCulture = "en-US" });
         // the host's own texts that plug-ins read
         foreach (var (name, value) in HostResources)

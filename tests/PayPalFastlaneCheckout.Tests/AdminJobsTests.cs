@@ -153,6 +153,12 @@ public class AdminJobsTests(HostFixture host) : IClassFixture<HostFixture>
         // enabled, the page looks the payment method up by PluginLog.SystemName (""): it finds none and says it is not installed
         Assert.Contains("<p class=\"notification warning\">The payment method is not installed or not active. Activate it in <a href=\"/Admin/Plugin/List\">", page);
 
+        // a value the model refuses: nothing is saved, and the page says why
+        page = await SaveFormAsync(("ShippingOptionsCacheTime", "abc"), ("LogoText", "not saved"));
+        Assert.Contains("<li>The value &#x27;abc&#x27; is not valid for Shipping options cache time (minutes).</li>", page);
+        Assert.Equal("1440", Setting("PayPalFastlaneCheckoutSettings.ShippingOptionsCacheTime"));
+        Assert.NotEqual("not saved", Setting("PayPalFastlaneCheckoutSettings.LogoText"));
+
         await UseStoreScopeAsync(1);
         await SaveFormAsync(("LogoText", "  Scoped logo  "), ("LogoText_OverrideForStore", "true"));
         Assert.Equal("Scoped logo", Setting("PayPalFastlaneCheckoutSettings.LogoText", 1));

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Customers;
@@ -97,6 +98,11 @@ public class CheckoutPageTests(HostFixture host)
         Assert.Contains("value=\"Ground___Shipping.FlatRate\" checked=\"checked\"", html);
         foreach (var method in new[] { "PayPal Card Payment", "value=\"Misc.PayPalFastlaneCheckout|paypal\"", "value=\"Misc.PayPalFastlaneCheckout|venmo\"", "Pay Later" })
             Assert.Contains(method, html);
+        // the card brand logos, served from the plug-in's folder
+        var logos = Regex.Matches(html, "<img src=\"(/Plugins/[^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(PayPalFastlaneCheckoutDefaults.CardBrandLogos.Length, logos.Count);
+        foreach (var logo in logos)
+            Assert.Equal("image/png", (await host.Client.GetAsync(logo)).Content.Headers.ContentType?.MediaType);
         // Fastlane: a client token from the PayPal stand-in and the SDK URL built from the settings
         Assert.Matches("<script src=\"https://www.paypal.com/sdk/js\\?client-id=checkout-client&amp;components=buttons,funding-eligibility,fastlane,messages[^\"]*\" data-sdk-client-token=\"CT-", html);
         // the payment box's fields, each once
@@ -127,12 +133,14 @@ public class CheckoutPageTests(HostFixture host)
         Assert.Equal("Your shopping cart is empty.", (await host.PostAsync("createpaypalorder", ("fundingSource", "paypal")))["error"]?.GetValue<string>());
     }
 
-    [Fact] // job 25: show cart sets the session flag, which lets the host's payment step through once
-    public async Task ShowCart_GoesToTheCart_AndLetsPaymentInfoThroughOnce()
+    [Fact] // job 25: show cart shows the host's cart once; the next cart request goes to the checkout again
+    public async Task ShowCart_ShowsTheCartOnce()
     {
-        await host.ReadyAsync(s => s.SkipShoppingCartPage = true);
+        await host.ReadyAsync();
         Assert.Equal(Shopper.CartUrl, (await host.Client.GetAsync(Shopper.Page + "showcart")).Headers.Location?.OriginalString);
-        Assert.Equal(HttpStatusCode.OK, (await host.Client.GetAsync("Checkout/PaymentInfo")).StatusCode);
-        Assert.Equal(Shopper.PageUrl, (await host.Client.GetAsync("Checkout/PaymentInfo")).Headers.Location?.OriginalString);
+        var cart = await host.Client.GetAsync("cart/");
+        Assert.Equal(HttpStatusCode.OK, cart.StatusCode);
+        Assert.Contains("Stand-in T-shirt", await cart.Content.ReadAsStringAsync());
+        Assert.Equal(Shopper.PageUrl, (await host.Client.GetAsync("cart/")).Headers.Location?.OriginalString);
     }
 }

@@ -58,7 +58,8 @@ public sealed class HostFixture : IAsyncLifetime
     public Task<int> FillCartAsync() => InScopeAsync(HostStart.FillCartAsync);
 
     // The fields a browser would post back from the page's form (the first, or the one whose action contains formAction):
-    // inputs (checked boxes only), selected options, text areas, in page order, incl. the antiforgery token.
+    // inputs (ticked boxes only), the selected option of each select (else its first), text areas, in page order,
+    // none that is disabled, incl. the antiforgery token.
     public async Task<List<KeyValuePair<string, string>>> GetFormAsync(string url, string formAction = null)
     {
         var html = await Client.GetStringAsync(url);
@@ -66,18 +67,21 @@ public sealed class HostFixture : IAsyncLifetime
         var form = forms.FirstOrDefault(f => formAction == null || Attr(f.Groups[1].Value, "action")?.Contains(formAction, StringComparison.OrdinalIgnoreCase) == true)
             ?? throw new InvalidOperationException($"No form{(formAction == null ? "" : " for " + formAction)} on {url}");
         var fields = new List<KeyValuePair<string, string>>();
-        foreach (Match m in Regex.Matches(form.Groups[2].Value, @"<(input|select|textarea)\b([^>]*)>(.*?(?=</select>|</textarea>))?", RegexOptions.Singleline | RegexOptions.IgnoreCase))
+        foreach (Match m in Regex.Matches(form.Groups[2].Value, @"<(?<tag>input)\b(?<attrs>[^>]*)>|<(?<tag>select|textarea)\b(?<attrs>[^>]*)>(?<body>.*?)</\k<tag>\s*>",
+            RegexOptions.Singleline | RegexOptions.IgnoreCase))
         {
-            var (tag, attrs) = (m.Groups[1].Value.ToLowerInvariant(), m.Groups[2].Value);
+            var (tag, attrs, body) = (m.Groups["tag"].Value.ToLowerInvariant(), m.Groups["attrs"].Value, m.Groups["body"].Value);
             var name = Attr(attrs, "name");
             var type = Attr(attrs, "type")?.ToLowerInvariant();
-            if (name == null || type is "submit" or "button" || type is "checkbox" or "radio" && !Regex.IsMatch(attrs, @"\bchecked\b"))
+            if (name == null || Regex.IsMatch(attrs, @"\bdisabled\b") || type is "submit" or "button" or "reset"
+                || type is "checkbox" or "radio" && !Regex.IsMatch(attrs, @"\bchecked\b"))
                 continue;
+            var options = Regex.Matches(body, @"<option\b([^>]*)>([^<]*)");
+            var option = options.FirstOrDefault(o => Regex.IsMatch(o.Groups[1].Value, @"\bselected\b")) ?? options.FirstOrDefault();
             var value = tag switch
             {
-                "select" => Regex.Matches(m.Groups[3].Value, @"<option\b([^>]*)>([^<]*)").Where(o => Regex.IsMatch(o.Groups[1].Value, @"\bselected\b"))
-                    .Select(o => Attr(o.Groups[1].Value, "value") ?? WebUtility.HtmlDecode(o.Groups[2].Value)).FirstOrDefault(),
-                "textarea" => WebUtility.HtmlDecode(m.Groups[3].Value),
+                "select" => option == null ? null : Attr(option.Groups[1].Value, "value") ?? WebUtility.HtmlDecode(option.Groups[2].Value),
+                "textarea" => WebUtility.HtmlDecode(Regex.Replace(body, @"^\r?\n", "")),
                 _ => Attr(attrs, "value") ?? (type == "checkbox" ? "on" : "")
             };
             if (value != null)
