@@ -7,6 +7,5 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
     {
         public const int Picture = 0;
         public const int Text = 1;
-        public const int None = 2;
     }
 }

@@ -121,10 +121,6 @@ public sealed class PayPalStandInState
     public const string AuthAlgo = "HMACSHA256";
     public const string CertUrl = ApiBase + "/v1/notifications/certs/CERT-STAND-IN";
 
-    // client id -> secret; while empty, any non-empty id:secret pair is accepted
-    public Dictionary<string, string> Clients { get; } = new();
-    public void AddClient(string clientId, string secret) => Clients[clientId] = secret;
-
     readonly object gate = new();
     readonly Dictionary<string, DateTime> tokens = new();
     internal readonly Dictionary<string, Order> Orders = new();
@@ -176,7 +172,7 @@ public sealed class PayPalStandInState
         IResult result;
         lock (gate)
         {
-            if (id == "" || secret == "" || Clients.Count > 0 && !(Clients.TryGetValue(id, out var known) && known == secret))
+            if (id == "" || secret == "")
                 result = Err(401, "INVALID_CLIENT", "Client Authentication failed");
             else if (form["grant_type"] != "client_credentials")
                 result = Err(400, "UNSUPPORTED_GRANT_TYPE", "Grant type is null or not supported");

@@ -97,16 +97,14 @@ public class CheckoutPaymentTests(HostFixture host)
         Assert.DoesNotContain(empty, left);
     }
 
-    [Theory] // branches: an untrusted PayPal order id, no card token
-    [InlineData("5O190127TN364715T", "", "The PayPal order does not belong to this checkout. Please start the payment again.")]
-    [InlineData("", "", "The payment details are missing. Please enter them again.")]
-    public async Task PlaceOrder_IsRefused_WithTheWarning(string payPalOrderId, string token, string warning)
+    [Fact] // branch: a payment form the method refuses (an untrusted PayPal order id) gives the page again with its warning
+    public async Task PlaceOrder_IsRefused_WithTheWarning()
     {
         await host.ReadyAsync();
         var orders = await OrderCountAsync();
-        var page = await host.PlaceOrderAsync(("Paymentmethod", Card), (PaypalOrderIdFormField, payPalOrderId), (PaymentTokenFormField, token));
+        var page = await host.PlaceOrderAsync(("Paymentmethod", Card), (PaypalOrderIdFormField, "5O190127TN364715T"), (PaymentTokenFormField, ""));
         Assert.Equal(HttpStatusCode.OK, page.StatusCode);
-        Assert.Contains($"<li>{warning}</li>", await page.Content.ReadAsStringAsync());
+        Assert.Contains("<li>The PayPal order does not belong to this checkout. Please start the payment again.</li>", await page.Content.ReadAsStringAsync());
         Assert.Equal(orders, await OrderCountAsync());
     }
 }

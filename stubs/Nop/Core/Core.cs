@@ -99,7 +99,6 @@ namespace Nop.Core
 		Task<Customer> GetCurrentCustomerAsync();
 		Task<Language> GetWorkingLanguageAsync();
 		Task<Currency> GetWorkingCurrencyAsync();
-		Task SetWorkingCurrencyAsync(Currency currency);
 		Task<TaxDisplayType> GetTaxDisplayTypeAsync();
 	}
 
@@ -171,7 +170,6 @@ namespace Nop.Core.Caching
 		Task SetAsync<T>(CacheKey key, T data);
 		Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
 		Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-		Task ClearAsync();
 		CacheKey PrepareKey(CacheKey cacheKey, params object[] cacheKeyParameters);
 		CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters);
 	}
@@ -221,12 +219,6 @@ namespace Nop.Core.Caching
 			prefix = Format(prefix, prefixParameters);
 			foreach (var key in _items.Keys.Where(k => k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList())
 				_items.TryRemove(key, out _);
-			return Task.CompletedTask;
-		}
-
-		public Task ClearAsync()
-		{
-			_items.Clear();
 			return Task.CompletedTask;
 		}
 
@@ -308,7 +300,6 @@ namespace Nop.Core.Infrastructure
 	{
 		string MapPath(string path);
 		bool FileExists(string filePath);
-		bool DirectoryExists(string path);
 	}
 
 	// Paths relative to the host's content root ("~/x", "/x" and "x" alike)
@@ -323,6 +314,5 @@ namespace Nop.Core.Infrastructure
 		}
 
 		public bool FileExists(string filePath) => File.Exists(filePath);
-		public bool DirectoryExists(string path) => Directory.Exists(path);
 	}
 }

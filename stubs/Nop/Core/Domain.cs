@@ -61,10 +61,8 @@ namespace Nop.Core.Domain.Customers
 		public static string CurrencyIdAttribute => "CurrencyId";
 		public static string SelectedPaymentMethodAttribute => "SelectedPaymentMethod";
 		public static string SelectedShippingOptionAttribute => "SelectedShippingOption";
-		public static string OfferedShippingOptionsAttribute => "OfferedShippingOptions";
 		public static string CheckoutAttributes => "CheckoutAttributes";
 		public static string DiscountCouponCodeAttribute => "DiscountCouponCode";
-		public static string GiftCardCouponCodesAttribute => "GiftCardCouponCodes";
 	}
 
 	public class RewardPointsSettings : ISettings
@@ -80,7 +78,7 @@ namespace Nop.Core.Domain.Directory
 	public class Country : BaseEntity
 	{
 		public string Name { get; set; } public string TwoLetterIsoCode { get; set; }
-		public bool AllowsBilling { get; set; } = true; public bool AllowsShipping { get; set; } = true;
+		public bool AllowsShipping { get; set; } = true;
 		public bool Published { get; set; } = true; public int DisplayOrder { get; set; }
 	}
 
@@ -217,7 +215,7 @@ namespace Nop.Core.Domain.Orders
 
 	public class CheckoutAttributeValue : BaseEntity
 	{
-		public int AttributeId { get; set; } public string Name { get; set; } public decimal PriceAdjustment { get; set; }
+		public string Name { get; set; } public decimal PriceAdjustment { get; set; }
 	}
 
 	public class GiftCard : BaseEntity

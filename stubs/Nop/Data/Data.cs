@@ -7,7 +7,6 @@ namespace Nop.Data
 	{
 		IQueryable<TEntity> Table { get; }
 		Task<TEntity> GetByIdAsync(int? id);
-		Task<IList<TEntity>> GetAllAsync();
 		Task InsertAsync(TEntity entity);
 		Task UpdateAsync(TEntity entity);
 		Task DeleteAsync(TEntity entity);
@@ -28,12 +27,6 @@ namespace Nop.Data
 		{
 			lock (_items)
 				return Task.FromResult(id is > 0 ? _items.FirstOrDefault(e => e.Id == id) : null);
-		}
-
-		public Task<IList<TEntity>> GetAllAsync()
-		{
-			lock (_items)
-				return Task.FromResult<IList<TEntity>>(_items.ToList());
 		}
 
 		public Task InsertAsync(TEntity entity)

@@ -165,7 +165,6 @@ namespace Nop.Services.Localization
 	public interface ILanguageService
 	{
 		Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false, int storeId = 0);
-		Task<Language> GetLanguageByIdAsync(int languageId);
 	}
 
 	public class LanguageService(IRepository<Language> languageRepository) : ILanguageService
@@ -173,7 +172,6 @@ namespace Nop.Services.Localization
 		public Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false, int storeId = 0) =>
 			Task.FromResult<IList<Language>>(languageRepository.Table.Where(l => showHidden || l.Published).OrderBy(l => l.DisplayOrder).ThenBy(l => l.Id).ToList());
 
-		public Task<Language> GetLanguageByIdAsync(int languageId) => languageRepository.GetByIdAsync(languageId);
 	}
 
 	public interface ILocalizationService
@@ -380,14 +378,6 @@ namespace Nop.Services.Common
 				?? currencies.FirstOrDefault();
 		}
 
-		public async Task SetWorkingCurrencyAsync(Currency currency)
-		{
-			var customer = await GetCurrentCustomerAsync();
-			if (customer != null)
-				await genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.CurrencyIdAttribute, currency?.Id ?? 0, await StoreIdAsync());
-			_currency = null;
-		}
-
 		public Task<TaxDisplayType> GetTaxDisplayTypeAsync() => Task.FromResult(taxSettings.TaxDisplayType);
 	}
 
@@ -443,7 +433,6 @@ namespace Nop.Services.Logging
 	public interface ILogger
 	{
 		Task<Log> InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null);
-		Task InformationAsync(string message, Exception exception = null, Customer customer = null);
 		Task WarningAsync(string message, Exception exception = null, Customer customer = null);
 		Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
 	}
@@ -461,7 +450,6 @@ namespace Nop.Services.Logging
 			return log;
 		}
 
-		public Task InformationAsync(string message, Exception exception = null, Customer customer = null) => InsertLogAsync(LogLevel.Information, message, exception?.ToString(), customer);
 		public Task WarningAsync(string message, Exception exception = null, Customer customer = null) => InsertLogAsync(LogLevel.Warning, message, exception?.ToString(), customer);
 		public Task ErrorAsync(string message, Exception exception = null, Customer customer = null) => InsertLogAsync(LogLevel.Error, message, exception?.ToString(), customer);
 	}

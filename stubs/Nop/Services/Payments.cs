@@ -16,7 +16,7 @@ namespace Nop.Services.Plugins
 	public class PluginDescriptor
 	{
 		public string Group { get; set; } public string FriendlyName { get; set; } public string SystemName { get; set; }
-		public string Version { get; set; } public string Author { get; set; } public int DisplayOrder { get; set; }
+		public string Version { get; set; } public int DisplayOrder { get; set; }
 		public string FileName { get; set; } public string Description { get; set; } public bool Installed { get; set; }
 		[JsonIgnore]
 		public Type PluginType { get; set; }

@@ -89,16 +89,6 @@ namespace Nop.Web.Models.Checkout
 
     public record CheckoutPickupPointModel : BaseNopModel
     {
-        public string Id { get; set; }
-        public string Name { get; set; }
-        public string Description { get; set; }
-        public string ProviderSystemName { get; set; }
-        public string Address { get; set; }
-        public string City { get; set; }
-        public string ZipPostalCode { get; set; }
-        public string CountryName { get; set; }
-        public string PickupFee { get; set; }
-        public string OpeningHours { get; set; }
     }
 }
 
