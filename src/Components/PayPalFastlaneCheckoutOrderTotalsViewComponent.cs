@@ -136,7 +136,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
                 strBuilder.AppendLine($"PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/Error-> Message: {exc.Message}");
                 await _logger.ErrorAsync("PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync", exc, customer);
                 // When an exception occurred -> calculate the totals step by step
-                model = new OrderTotalsModel { };
+                model = new OrderTotalsModel { IsEditable = true };
             }
 
             bool valueAsEnteredIncludingTax = await _workContext.GetTaxDisplayTypeAsync() == TaxDisplayType.IncludingTax;
@@ -156,6 +156,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             {
                 orderSubTotalDiscountAmount = decimal.Zero;
                 subTotalWithoutDiscountBase = decimal.Zero;
+                await _logger.ErrorAsync("PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/GetShoppingCartSubTotalAsync", exc, customer);
                 strBuilder.AppendLine($"PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/GetShoppingCartSubTotalAsync()->  {exc.Message}");
             }
 
@@ -221,6 +222,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             catch (Exception exc)
             {
                 paymentMethodAdditionalFee = decimal.Zero;
+                await _logger.ErrorAsync("PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/GetAdditionalHandlingFeeAsync", exc, customer);
             }
             (paymentMethodAdditionalFeeWithTaxBase, _) = await _taxService
                     .GetPaymentMethodAdditionalFeeAsync(paymentMethodAdditionalFee, customer);
@@ -254,6 +256,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
                 {
                     shoppingCartTaxBase = decimal.Zero;
                     taxRates = null;
+                    await _logger.ErrorAsync("PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/GetTaxTotalAsync", exc, customer);
                 }
                 strBuilder.AppendLine($"PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/shoppingCartTaxBase: {shoppingCartTaxBase}");
                 decimal taxInCustomerCurrency = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(shoppingCartTaxBase, currency);
@@ -302,6 +305,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             catch (Exception exc)
             {
                 resultTemp = null;
+                await _logger.ErrorAsync("PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/GetShoppingCartTotalAsync", exc, customer);
             }
             strBuilder.AppendLine($"PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/resultTemp: {resultTemp}");
             strBuilder.AppendLine($"PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/orderTotalDiscountAmountBase: {orderTotalDiscountAmountBase}");

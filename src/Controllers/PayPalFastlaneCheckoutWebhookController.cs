@@ -307,7 +307,6 @@ public class PayPalFastlaneCheckoutWebhookController : BasePluginController
 					break;
 				}
 			case "denied": //The authorization request failed
-			case "voided":
 			case "expired":
 				{
 					if (!CanProcessVoidedAuthorization(order))
@@ -330,6 +329,8 @@ public class PayPalFastlaneCheckoutWebhookController : BasePluginController
 					break;
 				}
 			case "pending": //some additional action is required, more details in status_details parameter
+				break;
+			case "voided": //The authorization was voided
 				{
 					if (_orderProcessingService.CanVoidOffline(order))
 					{

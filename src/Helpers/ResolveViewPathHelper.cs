@@ -67,7 +67,7 @@ public class ResolveViewPathHelper
             var filePath = $@"{PluginLog.Folder}/Assets/Themes/{currentThemeName}/Css/{file}";
 
             if (!fileProvider.FileExists(fileProvider.MapPath(filePath)))
-                filePath = $@"{PluginLog.Folder}{file}";
+                filePath = $@"{PluginLog.Folder}/{file}";
 
             return filePath;
         });

@@ -122,12 +122,12 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Services
 
             var preferred = Add(checkoutEmail);
 
-            //fall back to the most recent order's email
+            //every order's email is a candidate; fall back to the most recent one
             string latestOrderEmail = null;
             foreach (var email in await GetOrderEmailsAsync(customer.Id))
             {
-                if (latestOrderEmail is null)
-                    latestOrderEmail = Add(email);
+                var added = Add(email);
+                latestOrderEmail ??= added;
             }
             preferred ??= latestOrderEmail;
 

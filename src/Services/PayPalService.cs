@@ -137,7 +137,7 @@ public class PayPalService : IPayPalService
 
     protected string GetStartDate(RecurringProductCyclePeriod period, int length)
     {
-        DateTime StartDate = DateTime.UtcNow.AddHours(-7);
+        DateTime StartDate = DateTime.UtcNow;
         switch (period)
         {
             case RecurringProductCyclePeriod.Days:

@@ -2,7 +2,9 @@ using System.Net;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using MelveVo.Plugin.Misc.PayPalFastlaneCheckout;
+using MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Topics;
@@ -108,6 +110,25 @@ public class CheckoutPageTests(HostFixture host)
         // the payment box's fields, each once
         foreach (var field in new[] { PayPalFastlaneDefaults.PaymentTokenFormField, PayPalFastlaneDefaults.PaypalOrderIdFormField, PayPalFastlaneDefaults.FundingSourceFormField })
             Assert.Single(await host.GetFormAsync(Shopper.Page), f => f.Key == field);
+    }
+
+    [Fact] // job 19, contact emails: every past order's email is offered, the newest one preferred
+    public async Task ContactEmails_OfferEveryPastOrdersEmail()
+    {
+        var emails = await host.InScopeAsync(async sp =>
+        {
+            var customer = new Customer { Email = "account@example.com" };
+            await sp.GetRequiredService<IRepository<Customer>>().InsertAsync(customer);
+            foreach (var (email, days) in new[] { ("older@example.com", 2), ("newer@example.com", 1) })
+            {
+                var address = new Address { Email = email };
+                await sp.GetRequiredService<IRepository<Address>>().InsertAsync(address);
+                await sp.GetRequiredService<IRepository<Order>>().InsertAsync(new Order { CustomerId = customer.Id, BillingAddressId = address.Id, CreatedOnUtc = DateTime.UtcNow.AddDays(-days) });
+            }
+            return await sp.GetRequiredService<IContactEmailService>().GetContactEmailsAsync(customer, null);
+        });
+        Assert.Equal("newer@example.com", emails.Preferred);
+        Assert.Equal(new[] { "newer@example.com", "older@example.com" }, emails.All);
     }
 
     [Fact] // branch: plug-in disabled

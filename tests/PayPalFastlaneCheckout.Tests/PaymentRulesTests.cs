@@ -79,6 +79,7 @@ public class PaymentRulesTests
         Assert.Equal("EUR", query["currency"]);
         Assert.Equal("paylater,credit", query["enable-funding"]);
         Assert.Equal("card,venmo", query["disable-funding"]);
+        Assert.Equal("true", query["debug"]);
 
         settings.TransactMode = TransactMode.Authorize;
         Assert.Contains("intent=authorize", PayPalSdkUrlBuilder.Build(settings, null, false));
