@@ -30,7 +30,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout;
 /// </summary>
 public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPaymentMethod
 {
-    private async Task<bool> HasFastlaneWebhookOrderConflictAsync(
+    private async Task<bool> IsCreatedPayPalOrderAsync(
         Customer? customer,
         string paypalOrderId,
         int storeId)
@@ -44,7 +44,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
         return string.Equals(createdOrderId, paypalOrderId, StringComparison.Ordinal);
     }
 
-    private async Task<bool> HasFastlaneWebhookCaptureConflictAsync(MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane.Payments? payments)
+    private async Task<bool> IsPaymentAlreadyUsedAsync(MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane.Payments? payments)
     {
         var captureIds = payments?.Captures?
             .Select(c => c.Id)

@@ -57,7 +57,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
 
             string unableToProcessPayment = await _localizationService.GetResourceAsync(PluginPayPalFastlaneLocales.PaymentErrorLabel);
 
-            if (!await HasFastlaneWebhookOrderConflictAsync(
+            if (!await IsCreatedPayPalOrderAsync(
                     customer,
                     paypalOrderId,
                     store.Id))
@@ -95,7 +95,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
             bool usePaymentInstruction = string.Equals(fastlaneOrderResponse.Status, PayPalFastlaneCheckoutDefaults.OrderStatusApproved, StringComparison.OrdinalIgnoreCase)
                 && (purchaseUnit.Payments?.Captures?.Any() == true || purchaseUnit.Payments?.Authorizations?.Any() == true);
 
-            if (usePaymentInstruction && await HasFastlaneWebhookCaptureConflictAsync(purchaseUnit.Payments))
+            if (usePaymentInstruction && await IsPaymentAlreadyUsedAsync(purchaseUnit.Payments))
             {
                 if (showDebugInfo)
                 {

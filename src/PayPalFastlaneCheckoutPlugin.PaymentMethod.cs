@@ -187,7 +187,7 @@ public partial class PayPalFastlaneCheckoutPlugin :
         {
             var customer = await _workContext.GetCurrentCustomerAsync();
             var store = await _storeContext.GetCurrentStoreAsync();
-            if (!await HasFastlaneWebhookOrderConflictAsync(customer, paypalOrderId, store.Id))
+            if (!await IsCreatedPayPalOrderAsync(customer, paypalOrderId, store.Id))
             {
                 warnings.Add(await _localizationService.GetResourceAsync("Plugins.MelveVo.PayPalFastlaneCheckout.ProcessPaymentFromScratch"));
             }
@@ -215,7 +215,7 @@ public partial class PayPalFastlaneCheckoutPlugin :
         var fundingSource = form[PayPalFastlaneDefaults.FundingSourceFormField].ToString().Trim().ToLowerInvariant();
 
         var usePaypalOrderId = !string.IsNullOrWhiteSpace(paypalOrderId) &&
-            await HasFastlaneWebhookOrderConflictAsync(customer, paypalOrderId, store.Id);
+            await IsCreatedPayPalOrderAsync(customer, paypalOrderId, store.Id);
 
         if (usePaypalOrderId)
         {

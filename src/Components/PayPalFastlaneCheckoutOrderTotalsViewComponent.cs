@@ -118,7 +118,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
                 return themeSpecificViewForCartIsEmpty;
             }
 
-            await LogDebugViewComponentAsync(cart);
+            await PreparePayPalAmountViewDataAsync(cart);
             try
             {
                 model = await _shoppingCartModelFactory.PrepareOrderTotalsModelAsync(cart, true);
@@ -276,13 +276,13 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
                     {
                         foreach (var item in taxRates)
                         {
-                            var tmpTaxRate = new Nop.Web.Models.ShoppingCart.OrderTotalsModel.TaxRate()
+                            var taxRateModel = new Nop.Web.Models.ShoppingCart.OrderTotalsModel.TaxRate()
                             {
                                 Rate = _priceFormatter.FormatTaxRate(item.Key)
                             };
-                            decimal itemValueInPrimaryStoreCurrency = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(item.Value, currency);
-                            tmpTaxRate.Value = await _priceFormatter.FormatPriceAsync(itemValueInPrimaryStoreCurrency, true, false);
-                            model.TaxRates.Add(tmpTaxRate);
+                            decimal taxRateValueInCustomerCurrency = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(item.Value, currency);
+                            taxRateModel.Value = await _priceFormatter.FormatPriceAsync(taxRateValueInCustomerCurrency, true, false);
+                            model.TaxRates.Add(taxRateModel);
                         }
                     }
                 }
@@ -297,24 +297,24 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             List<AppliedGiftCard> appliedGiftCards = null;
             int redeemedRewardPoints = 0;
             decimal redeemedRewardPointsAmountBase = decimal.Zero;
-            decimal? resultTemp = null;
+            decimal? shoppingCartTotal = null;
             try
             {
-                (resultTemp, orderTotalDiscountAmountBase, _, appliedGiftCards, redeemedRewardPoints, redeemedRewardPointsAmountBase) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true);
+                (shoppingCartTotal, orderTotalDiscountAmountBase, _, appliedGiftCards, redeemedRewardPoints, redeemedRewardPointsAmountBase) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true);
             }
             catch (Exception exc)
             {
-                resultTemp = null;
+                shoppingCartTotal = null;
                 await _logger.ErrorAsync("PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/GetShoppingCartTotalAsync", exc, customer);
             }
-            strBuilder.AppendLine($"PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/resultTemp: {resultTemp}");
+            strBuilder.AppendLine($"PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/resultTemp: {shoppingCartTotal}");
             strBuilder.AppendLine($"PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/orderTotalDiscountAmountBase: {orderTotalDiscountAmountBase}");
             strBuilder.AppendLine($"PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/redeemedRewardPoints: {redeemedRewardPoints}");
             strBuilder.AppendLine($"PayPalFastlaneCheckout /Components/PayPalFastlaneCheckoutOrderTotalsViewComponent/InvokeAsync/redeemedRewardPointsAmountBase: {redeemedRewardPointsAmountBase}");
 
-            if (resultTemp.HasValue)
+            if (shoppingCartTotal.HasValue)
             {
-                decimal orderTotalInCustomerCurrency = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(resultTemp.Value, currency);
+                decimal orderTotalInCustomerCurrency = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(shoppingCartTotal.Value, currency);
                 model.OrderTotal = await _priceFormatter.FormatPriceAsync(orderTotalInCustomerCurrency, true, false);
             }
 
@@ -350,7 +350,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             }
 
             //reward points to be earned
-            if (_rewardPointsSettings.Enabled && _rewardPointsSettings.DisplayHowMuchWillBeEarned && resultTemp.HasValue)
+            if (_rewardPointsSettings.Enabled && _rewardPointsSettings.DisplayHowMuchWillBeEarned && shoppingCartTotal.HasValue)
             {
                 //get shipping total
                 decimal? shippingAmountTaxInclBase = null;
@@ -367,7 +367,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
 
                 //order total to earn reward points from
                 var totalForRewardPoints = _orderTotalCalculationService
-                    .CalculateApplicableOrderTotalForRewardPoints(shippingAmountTaxInclBase ?? decimal.Zero, resultTemp.Value);
+                    .CalculateApplicableOrderTotalForRewardPoints(shippingAmountTaxInclBase ?? decimal.Zero, shoppingCartTotal.Value);
 
                 if (totalForRewardPoints > decimal.Zero)
                     model.WillEarnRewardPoints = await _orderTotalCalculationService.CalculateRewardPointsAsync(customer, totalForRewardPoints);
@@ -390,17 +390,17 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             }
         }
 
-        private async Task LogDebugViewComponentAsync(IList<ShoppingCartItem> cart)
+        private async Task PreparePayPalAmountViewDataAsync(IList<ShoppingCartItem> cart)
         {
             if (string.IsNullOrWhiteSpace(_paypalSettings.ClientId))
                 return;
 
             try
             {
-                (decimal? resultTemp, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true);
-                if (resultTemp.HasValue)
+                (decimal? shoppingCartTotal, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true);
+                if (shoppingCartTotal.HasValue)
                 {
-                    (string payAmountValue, string payAmountCurrency) = await _paypalService.GetPayPalAmountAsync(resultTemp.Value);
+                    (string payAmountValue, string payAmountCurrency) = await _paypalService.GetPayPalAmountAsync(shoppingCartTotal.Value);
 
                     ViewData["PayAmountValue"] = payAmountValue;
                     ViewData["PayAmountCurrency"] = payAmountCurrency;

@@ -144,11 +144,11 @@ public class PayPalFastlaneCheckoutWebhookController : BasePluginController
 			return null;
 
 		var pathOfSelfLink = selfLink.TrimEnd('/').Split('/');
-		var orderId = pathOfSelfLink.LastOrDefault();
-		if (!PayPalFastlaneApiClient.IsValidOrderId(orderId))
+		var resourceId = pathOfSelfLink.LastOrDefault();
+		if (!PayPalFastlaneApiClient.IsValidOrderId(resourceId))
 			return null;
 
-		return orderId;
+		return resourceId;
 	}
 
 	private static bool CanProcessVoidedAuthorization(Order order)

@@ -63,24 +63,24 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Extensions
                 {
                     logMessage.AppendLine($"\n=== Начало удаления дополнительных адресов ===");
 
-                    int? _BillingAddressIdId = customer.BillingAddressId;
-                    int? _ShippingAddressId = customer.ShippingAddressId;
+                    int? billingAddressId = customer.BillingAddressId;
+                    int? shippingAddressId = customer.ShippingAddressId;
 
-                    Nop.Core.Domain.Common.Address? _BillingAddress;
-                    Nop.Core.Domain.Common.Address? _ShippingAddress;
+                    Nop.Core.Domain.Common.Address? billingAddress;
+                    Nop.Core.Domain.Common.Address? shippingAddress;
 
-                    if (_BillingAddressIdId > 0 && _ShippingAddressId > 0 && _BillingAddressIdId != _ShippingAddressId)
+                    if (billingAddressId > 0 && shippingAddressId > 0 && billingAddressId != shippingAddressId)
                     {
-                        _BillingAddress = await addressService.GetAddressByIdAsync(_BillingAddressIdId.GetValueOrDefault());
-                        _ShippingAddress = await addressService.GetAddressByIdAsync(_ShippingAddressId.GetValueOrDefault());
+                        billingAddress = await addressService.GetAddressByIdAsync(billingAddressId.GetValueOrDefault());
+                        shippingAddress = await addressService.GetAddressByIdAsync(shippingAddressId.GetValueOrDefault());
 
-                        if (await IsEqualsAddressAsync(_BillingAddress, _ShippingAddress))
+                        if (await IsEqualsAddressAsync(billingAddress, shippingAddress))
                         {
-                            logMessage.AppendLine($"Адреса #{_BillingAddressIdId} и #{_ShippingAddressId} - все поля идентичны, ставим адрес доставки как адрес по умолчанию");
+                            logMessage.AppendLine($"Адреса #{billingAddressId} и #{shippingAddressId} - все поля идентичны, ставим адрес доставки как адрес по умолчанию");
 
-                            processedAddressIds.Add(_ShippingAddressId.GetValueOrDefault());
+                            processedAddressIds.Add(shippingAddressId.GetValueOrDefault());
 
-                            customer.ShippingAddressId = _BillingAddressIdId;
+                            customer.ShippingAddressId = billingAddressId;
                             await customerService.UpdateCustomerAsync(customer);
                         }
                     }
@@ -219,20 +219,20 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Extensions
                 return false;
             }
 
-            int _cId1 = address1.CountryId != null ? address1.CountryId.Value : 0;
-            int _cId2 = address2.CountryId != null ? address2.CountryId.Value : 0;
+            int countryId1 = address1.CountryId != null ? address1.CountryId.Value : 0;
+            int countryId2 = address2.CountryId != null ? address2.CountryId.Value : 0;
 
-            if (_cId1 != _cId2)
+            if (countryId1 != countryId2)
             {
                 if (_fastlaneCheckoutSettings.showDebugInfo)
                     await _logger.LogMessageAsync($"AreVisuallySameAddress: CountryId отличается - '{address1.CountryId}' != '{address2.CountryId}' - возвращаем false");
                 return false;
             }
 
-            int _s1 = address1.StateProvinceId != null ? address1.StateProvinceId.Value : 0;
-            int _s2 = address2.StateProvinceId != null ? address2.StateProvinceId.Value : 0;
+            int stateProvinceId1 = address1.StateProvinceId != null ? address1.StateProvinceId.Value : 0;
+            int stateProvinceId2 = address2.StateProvinceId != null ? address2.StateProvinceId.Value : 0;
 
-            if (_s1 != _s2)
+            if (stateProvinceId1 != stateProvinceId2)
             {
                 if (_fastlaneCheckoutSettings.showDebugInfo)
                     await _logger.LogMessageAsync($"AreVisuallySameAddress: StateProvinceId отличается - '{address1.StateProvinceId}' != '{address2.StateProvinceId}' - возвращаем false");

@@ -38,8 +38,8 @@ public class PayPalFastlaneCheckoutActionFilter : IAsyncActionFilter
             return;
 
         var isShoppingCartController = controllerName.Equals("ShoppingCart", StringComparison.OrdinalIgnoreCase);
-        var isCheckoutPaymentInfo = !isShoppingCartController && controllerName.Equals("Checkout", StringComparison.OrdinalIgnoreCase);
-        if (!isShoppingCartController && !isCheckoutPaymentInfo)
+        var isCheckoutController = !isShoppingCartController && controllerName.Equals("Checkout", StringComparison.OrdinalIgnoreCase);
+        if (!isShoppingCartController && !isCheckoutController)
             return;
 
         //is it action we need?
@@ -64,7 +64,7 @@ public class PayPalFastlaneCheckoutActionFilter : IAsyncActionFilter
                     context.Result = new RedirectToRouteResult(PayPalFastlaneCheckoutDefaults.CheckoutRouteName, null);
             }
         }
-        else if (isCheckoutPaymentInfo && actionName.Equals("PaymentInfo", StringComparison.OrdinalIgnoreCase))
+        else if (isCheckoutController && actionName.Equals("PaymentInfo", StringComparison.OrdinalIgnoreCase))
         {
             if (!HttpMethods.IsGet(context.HttpContext.Request.Method) && !actionDescriptor.MethodInfo.Name.Equals("Index", StringComparison.Ordinal))
                 return;

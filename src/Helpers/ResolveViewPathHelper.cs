@@ -26,9 +26,9 @@ public class ResolveViewPathHelper
 
         var cacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
         var cacheKeyParameters = new object[] { currentThemeName, file };
-        var THEMES_PATH_CacheKey = cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, cacheKeyParameters);
+        var cacheKey = cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, cacheKeyParameters);
 
-        return await cacheManager.GetAsync(THEMES_PATH_CacheKey, () =>
+        return await cacheManager.GetAsync(cacheKey, () =>
         {
             var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
             var filePath = $@"Themes/{currentThemeName}/Views/{file}";
@@ -59,9 +59,9 @@ public class ResolveViewPathHelper
 
         var cacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
         var cacheKeyParameters = new object[] { currentThemeName, $"{file}" };
-        var THEMES_PATH_CacheKey = cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, cacheKeyParameters);
+        var cacheKey = cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, cacheKeyParameters);
 
-        return await cacheManager.GetAsync(THEMES_PATH_CacheKey, () =>
+        return await cacheManager.GetAsync(cacheKey, () =>
         {
             var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
             var filePath = $@"{PluginLog.Folder}/Assets/Themes/{currentThemeName}/Css/{file}";

@@ -203,7 +203,7 @@ public class PayPalFastlaneApiClient
             log.Append(Environment.NewLine).Append($"Status: {(int)response.StatusCode} {response.StatusCode}");
             if (response.Headers.TryGetValues("paypal-debug-id", out var dbg))
                 log.Append($"\nDebug-ID: {dbg.FirstOrDefault()}");
-            log.Append(Environment.NewLine).Append($"Body: {ObfuscateResponse(content)}");
+            log.Append(Environment.NewLine).Append($"Body: {FormatResponseForLog(content)}");
 
             await _zendatraLogger.LogMessageAsync(log.ToString());
         }
@@ -219,7 +219,7 @@ public class PayPalFastlaneApiClient
     /// </summary>
     /// <param name="content">Response body.</param>
     /// <returns>Pretty-printed JSON or the original string.</returns>
-    private static string ObfuscateResponse(string content)
+    private static string FormatResponseForLog(string content)
     {
         if (string.IsNullOrWhiteSpace(content))
             return "EMPTY_OR_NULL";
@@ -351,7 +351,7 @@ public class PayPalFastlaneApiClient
     /// Creates a request to the PayPal API authorized with the current access token.
     /// </summary>
     /// <returns>The prepared request message.</returns>
-    private async Task<HttpRequestMessage> NuevoRequestConAutorizacion(
+    private async Task<HttpRequestMessage> CreateAuthorizedRequestAsync(
         HttpMethod method,
         string endpoint)      // only the path; getAccessToken is already inside
     {
@@ -373,9 +373,9 @@ public class PayPalFastlaneApiClient
     /// <returns>Access token cache entry.</returns>
     private async Task<PayPalTokenCacheEntry> FetchAccessTokenAsync()
     {
-        var someAuthToken = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{_settings.ClientId}:{_settings.ClientSecret}"));
+        var basicCredentials = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{_settings.ClientId}:{_settings.ClientSecret}"));
         var request = new HttpRequestMessage(HttpMethod.Post, $"{GetBaseUrl()}/v1/oauth2/token");
-        request.Headers.Authorization = new AuthenticationHeaderValue("Basic", someAuthToken);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Basic", basicCredentials);
         request.Content = new StringContent("grant_type=client_credentials", Encoding.UTF8, "application/x-www-form-urlencoded");
 
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(PayPalFastlaneDefaults.RequestTimeout));
@@ -406,11 +406,11 @@ public class PayPalFastlaneApiClient
     /// <returns>Cache entry with the token and its UTC expiry.</returns>
     private async Task<PayPalTokenCacheEntry> FetchClientTokenAsync(string domain)
     {
-        var someAuthToken = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{_settings.ClientId}:{_settings.ClientSecret}"));
+        var basicCredentials = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{_settings.ClientId}:{_settings.ClientSecret}"));
         try
         {
             var request = new HttpRequestMessage(HttpMethod.Post, $"{GetBaseUrl()}/v1/oauth2/token");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", someAuthToken);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", basicCredentials);
 
             var formData = new List<KeyValuePair<string, string>>
             {
@@ -492,7 +492,7 @@ public class PayPalFastlaneApiClient
     /// <returns>A FastlaneOrderResponse result or the result returned by the called method.</returns>
     public async Task<FastlaneOrderResponse> CreateOrderAsync(FastlaneOrderRequest orderRequest)
     {
-        var request = await NuevoRequestConAutorizacion(HttpMethod.Post, "/v2/checkout/orders");
+        var request = await CreateAuthorizedRequestAsync(HttpMethod.Post, "/v2/checkout/orders");
 
         request.Headers.Add("PayPal-Request-Id", Guid.NewGuid().ToString());
         request.Headers.TryAddWithoutValidation("Prefer", "return=representation");
@@ -526,7 +526,7 @@ public class PayPalFastlaneApiClient
         if (!IsValidOrderId(orderId))
             throw new PayPalApiException("Invalid PayPal order ID", null);
 
-        var request = await NuevoRequestConAutorizacion(HttpMethod.Get, $"/v2/checkout/orders/{orderId}");
+        var request = await CreateAuthorizedRequestAsync(HttpMethod.Get, $"/v2/checkout/orders/{orderId}");
 
         var response = await _httpClient.SendAsync(request);
         var content = await response.Content.ReadAsStringAsync();
@@ -555,7 +555,7 @@ public class PayPalFastlaneApiClient
         if (!IsValidOrderId(orderId))
             throw new PayPalApiException("Invalid PayPal order ID", null);
 
-        var request = await NuevoRequestConAutorizacion(
+        var request = await CreateAuthorizedRequestAsync(
             HttpMethod.Post,
             $"/v2/checkout/orders/{orderId}/capture");
 
@@ -594,7 +594,7 @@ public class PayPalFastlaneApiClient
         if (!IsValidOrderId(orderId))
             throw new PayPalApiException("Invalid PayPal order ID", null);
 
-        var request = await NuevoRequestConAutorizacion(
+        var request = await CreateAuthorizedRequestAsync(
             HttpMethod.Post,
             $"/v2/checkout/orders/{orderId}/authorize");
 
@@ -628,7 +628,7 @@ public class PayPalFastlaneApiClient
     public async Task<FastlaneCaptureResponse> CaptureAuthorizationAsync(
         string authorizationId, decimal amount, string currencyCode)
     {
-        var request = await NuevoRequestConAutorizacion(
+        var request = await CreateAuthorizedRequestAsync(
             HttpMethod.Post,
             $"/v2/payments/authorizations/{authorizationId}/capture");
 
@@ -658,7 +658,7 @@ public class PayPalFastlaneApiClient
     /// </summary>
     public async Task<FastlaneVoidResponse> VoidAuthorizationAsync(string authorizationId)
     {
-        var request = await NuevoRequestConAutorizacion(
+        var request = await CreateAuthorizedRequestAsync(
             HttpMethod.Post,
             $"/v2/payments/authorizations/{authorizationId}/void");
 
@@ -688,7 +688,7 @@ public class PayPalFastlaneApiClient
     /// </summary>
     public async Task<FastlaneRefundResponse> RefundCaptureAsync(string captureId, decimal? amount, string currencyCode)
     {
-        var request = await NuevoRequestConAutorizacion(
+        var request = await CreateAuthorizedRequestAsync(
             HttpMethod.Post,
             $"/v2/payments/captures/{captureId}/refund");
 
@@ -736,7 +736,7 @@ public class PayPalFastlaneApiClient
     {
         try
         {
-            var request = await NuevoRequestConAutorizacion(HttpMethod.Post,
+            var request = await CreateAuthorizedRequestAsync(HttpMethod.Post,
                 "/v1/notifications/verify-webhook-signature");
 
             var body = JsonConvert.SerializeObject(new
@@ -777,7 +777,7 @@ public class PayPalFastlaneApiClient
     {
         try
         {
-            var request = await NuevoRequestConAutorizacion(
+            var request = await CreateAuthorizedRequestAsync(
                 HttpMethod.Get,
                 $"/v1/notifications/webhooks/{webhookId}");
 
@@ -803,7 +803,7 @@ public class PayPalFastlaneApiClient
     /// <param name="webhookUrl">The notification URL to register with PayPal.</param>
     public async Task<WebhookResponse> CreateWebhookAsync(string webhookUrl)
     {
-        var request = await NuevoRequestConAutorizacion(HttpMethod.Post, "/v1/notifications/webhooks");
+        var request = await CreateAuthorizedRequestAsync(HttpMethod.Post, "/v1/notifications/webhooks");
 
         var body = JsonConvert.SerializeObject(new CreateWebhookRequest
         {
@@ -835,7 +835,7 @@ public class PayPalFastlaneApiClient
     {
         try
         {
-            var request = await NuevoRequestConAutorizacion(HttpMethod.Delete, $"/v1/notifications/webhooks/{webhookId}");
+            var request = await CreateAuthorizedRequestAsync(HttpMethod.Delete, $"/v1/notifications/webhooks/{webhookId}");
             var response = await _httpClient.SendAsync(request);
             return response.StatusCode == System.Net.HttpStatusCode.NoContent;
         }

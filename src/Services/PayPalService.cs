@@ -137,23 +137,23 @@ public class PayPalService : IPayPalService
 
     protected string GetStartDate(RecurringProductCyclePeriod period, int length)
     {
-        DateTime StartDate = DateTime.UtcNow;
+        DateTime startDate = DateTime.UtcNow;
         switch (period)
         {
             case RecurringProductCyclePeriod.Days:
-                StartDate = StartDate.AddDays(length);
+                startDate = startDate.AddDays(length);
                 break;
             case RecurringProductCyclePeriod.Weeks:
-                StartDate = StartDate.AddDays(7 * length);
+                startDate = startDate.AddDays(7 * length);
                 break;
             case RecurringProductCyclePeriod.Months:
-                StartDate = StartDate.AddMonths(length);
+                startDate = startDate.AddMonths(length);
                 break;
             case RecurringProductCyclePeriod.Years:
-                StartDate = StartDate.AddYears(length);
+                startDate = startDate.AddYears(length);
                 break;
         }
-        return $"{StartDate.ToString("yyyy-MM-ddTHH:mm:ssZ")}";
+        return $"{startDate.ToString("yyyy-MM-ddTHH:mm:ssZ")}";
     }
 
     /// <summary>

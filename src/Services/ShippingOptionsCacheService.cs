@@ -154,12 +154,12 @@ public class ShippingOptionsCacheService : IShippingOptionsCacheService
         Store store)
     {
         var customerRoleIds = await _customerService.GetCustomerRoleIdsAsync(customer, false);
-        var products = customerRoleIds.OrderBy(id => id).ToArray();
+        var sortedRoleIds = customerRoleIds.OrderBy(id => id).ToArray();
 
         var languageId = (await _workContext.GetWorkingLanguageAsync()).Id;
         var storeId = store.Id;
         var customerId = customer.Id;
-        var customerRoleIdsKey = products;
+        var customerRoleIdsKey = sortedRoleIds;
         var currentDate = DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         var productSignature = cart
