@@ -22,7 +22,6 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
     /// </summary>
     private async Task ClearDefaultFriendlyNamesAsync()
     {
-        #region default
         // Without a plugin descriptor, neither helper touches any language.
         if (PluginDescriptor != null)
         {
@@ -39,12 +38,10 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
                 }
             }
         }
-        #endregion
     }
 
     private async Task RestoreDefaultFriendlyNamesAsync()
     {
-        #region default
         if (PluginDescriptor != null)
         {
             var languageService = EngineContext.Current.Resolve<ILanguageService>();
@@ -60,7 +57,6 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IPaymentMethod, 
                 }
             }
         }
-        #endregion
     }
 
     #endregion

@@ -212,10 +212,10 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
         switch (authorization.Status?.ToUpperInvariant())
         {
             case PayPalFastlaneDefaults.AuthorizationAuthorizedStatus:
-                result.NewPaymentStatus = Nop.Core.Domain.Payments.PaymentStatus.Authorized;
+                result.NewPaymentStatus = PaymentStatus.Authorized;
                 break;
             case PayPalFastlaneDefaults.AuthorizationCapturedStatus:
-                result.NewPaymentStatus = Nop.Core.Domain.Payments.PaymentStatus.Pending;
+                result.NewPaymentStatus = PaymentStatus.Pending;
                 break;
             default:
                 result.AddError(await _localizationService.GetResourceAsync("MelveVo.PayPal.Fastlane.PaymentDeclined") + " - [" + authorization.Status + "]. Reason:");
@@ -239,10 +239,10 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
         switch (capture.Status?.ToUpperInvariant())
         {
             case PayPalFastlaneDefaults.CapturedStatus:
-                result.NewPaymentStatus = Nop.Core.Domain.Payments.PaymentStatus.Paid;
+                result.NewPaymentStatus = PaymentStatus.Paid;
                 break;
             case PayPalFastlaneDefaults.RefusedStatus:
-                result.NewPaymentStatus = Nop.Core.Domain.Payments.PaymentStatus.Pending;
+                result.NewPaymentStatus = PaymentStatus.Pending;
                 break;
             default:
                 result.AddError(await _localizationService.GetResourceAsync("MelveVo.PayPal.Fastlane.CaptureDeclined") + " - [" + capture.Status + "]");

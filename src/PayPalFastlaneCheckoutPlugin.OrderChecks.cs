@@ -44,7 +44,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
         return string.Equals(createdOrderId, paypalOrderId, StringComparison.Ordinal);
     }
 
-    private async Task<bool> IsPaymentAlreadyUsedAsync(MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane.Payments? payments)
+    private async Task<bool> IsPaymentAlreadyUsedAsync(Payments? payments)
     {
         var captureIds = payments?.Captures?
             .Select(c => c.Id)

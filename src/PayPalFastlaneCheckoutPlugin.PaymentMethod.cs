@@ -43,9 +43,7 @@ public partial class PayPalFastlaneCheckoutPlugin :
                 await LogDebug($"--> PayPalHttpClient.Refund for {refundPaymentRequest.Order.CaptureTransactionId}. Amount: {refundPaymentRequest.AmountToRefund}");
             }
 
-            var amountToRefund = await _paypalService.ConvertOrderAmountAsync(refundPaymentRequest.AmountToRefund, paypalPaymentSettings.SupportMultiCurrency, refundPaymentRequest.Order);
-            var calculatedAmount = amountToRefund.Item1;
-            var calculatedCurrency = amountToRefund.Item2;
+            var (calculatedAmount, calculatedCurrency) = await _paypalService.ConvertOrderAmountAsync(refundPaymentRequest.AmountToRefund, paypalPaymentSettings.SupportMultiCurrency, refundPaymentRequest.Order);
             _apiClient.UseSettings(paypalPaymentSettings);
 
             decimal? refundAmount = null;
@@ -170,8 +168,7 @@ public partial class PayPalFastlaneCheckoutPlugin :
     public Task<bool> CanRePostProcessPaymentAsync(Order order)
     {
         ArgumentNullException.ThrowIfNull(order);
-        var allow = false;
-        return Task.FromResult(allow);
+        return Task.FromResult(false);
     }
 
     /// <summary>

@@ -311,8 +311,6 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
                     result.NewPaymentStatus = PaymentStatus.Authorized;
                 }
             }
-
-            await Task.CompletedTask;
         }
 
         /// <summary>
@@ -393,10 +391,8 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         /// <returns>Additional handling fee</returns>
         public async Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart)
         {
-            var result = await _orderTotalCalculationService.CalculatePaymentAdditionalFeeAsync(cart,
+            return await _orderTotalCalculationService.CalculatePaymentAdditionalFeeAsync(cart,
                 _pluginSettings.AdditionalFee, _pluginSettings.AdditionalFeePercentage);
-            
-            return result;
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
         {
             var lang = GetLanguageRoutePattern();
 
-            lang += $"/";
+            lang += "/";
 
             endpointRouteBuilder.MapControllerRoute("PayPalFastlaneCheckout", $"{lang}paypalfastlanecheckout/", new { controller = "PayPalFastlaneCheckout", action = nameof(PayPalFastlaneCheckoutController.Index) });
             endpointRouteBuilder.MapControllerRoute("PayPalFastlaneCheckoutAjaxOrderSummary", $"{lang}paypalfastlanecheckout/ajaxordersummary", new { controller = "PayPalFastlaneCheckout", action = nameof(PayPalFastlaneCheckoutController.AjaxOrderSummary) });

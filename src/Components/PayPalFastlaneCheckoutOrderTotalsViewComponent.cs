@@ -42,8 +42,8 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
         private readonly IStoreContext _storeContext;
         private readonly IWorkContext _workContext;
         private readonly Nop.Core.Domain.Shipping.ShippingSettings _shippingSettings;
-        private readonly Nop.Core.Domain.Tax.TaxSettings _taxSettings;
-        private readonly Nop.Core.Domain.Customers.RewardPointsSettings _rewardPointsSettings;
+        private readonly TaxSettings _taxSettings;
+        private readonly RewardPointsSettings _rewardPointsSettings;
         private readonly PayPalFastlaneCheckoutSettings _paypalSettings;
         private readonly IPayPalService _paypalService;
         private readonly ILogger _logger;
@@ -67,8 +67,8 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             IStoreContext storeContext,
             IWorkContext workContext,
             Nop.Core.Domain.Shipping.ShippingSettings shippingSettings,
-            Nop.Core.Domain.Tax.TaxSettings taxSettings,
-            Nop.Core.Domain.Customers.RewardPointsSettings rewardPointsSettings,
+            TaxSettings taxSettings,
+            RewardPointsSettings rewardPointsSettings,
             PayPalFastlaneCheckoutSettings payPalFastlaneCheckoutSettings,
             IPayPalService paypalService,
             ILogger logger, ZENDATRALogger zendatraLogger)
@@ -98,7 +98,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
 
         #region Methods
 
-        public async Task<Microsoft.AspNetCore.Mvc.IViewComponentResult> InvokeAsync()
+        public async Task<IViewComponentResult> InvokeAsync()
         {
             StringBuilder strBuilder = new StringBuilder();
             if (_logDebugInfo)
@@ -114,8 +114,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             // If cart is empty -> return default without running calculations
             if (!cart.Any())
             {
-                Microsoft.AspNetCore.Mvc.IViewComponentResult themeSpecificViewForCartIsEmpty = View(await ResolveViewPathHelper.GetThemesPathAsync("PayPalFastlaneCheckoutOrderTotals"), model);
-                return themeSpecificViewForCartIsEmpty;
+                return View(await ResolveViewPathHelper.GetThemesPathAsync("PayPalFastlaneCheckoutOrderTotals"), model);
             }
 
             await PreparePayPalAmountViewDataAsync(cart);
@@ -128,8 +127,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
                 {
                     await _zendatraLogger.LogMessageAsync(strBuilder.ToString());
                 }
-                Microsoft.AspNetCore.Mvc.IViewComponentResult themeSpecificViewForCartIsEmpty = View(await ResolveViewPathHelper.GetThemesPathAsync("PayPalFastlaneCheckoutOrderTotals"), model);
-                return themeSpecificViewForCartIsEmpty;
+                return View(await ResolveViewPathHelper.GetThemesPathAsync("PayPalFastlaneCheckoutOrderTotals"), model);
             }
             catch (Exception exc)
             {
@@ -149,8 +147,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             #region Sub total
             try
             {
-                (orderSubTotalDiscountAmount, _, decimal subTotalWithoutDiscount, _, _) = await _orderTotalCalculationService.GetShoppingCartSubTotalAsync(cart, includeTax);
-                subTotalWithoutDiscountBase = subTotalWithoutDiscount;
+                (orderSubTotalDiscountAmount, _, subTotalWithoutDiscountBase, _, _) = await _orderTotalCalculationService.GetShoppingCartSubTotalAsync(cart, includeTax);
             }
             catch (Exception exc)
             {
@@ -276,7 +273,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
                     {
                         foreach (var item in taxRates)
                         {
-                            var taxRateModel = new Nop.Web.Models.ShoppingCart.OrderTotalsModel.TaxRate()
+                            var taxRateModel = new OrderTotalsModel.TaxRate()
                             {
                                 Rate = _priceFormatter.FormatTaxRate(item.Key)
                             };
@@ -328,7 +325,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             {
                 foreach (var appliedGiftCard in appliedGiftCards)
                 {
-                    var gcModel = new Nop.Web.Models.ShoppingCart.OrderTotalsModel.GiftCard()
+                    var gcModel = new OrderTotalsModel.GiftCard()
                     {
                         Id = appliedGiftCard.GiftCard.Id,
                         CouponCode = appliedGiftCard.GiftCard.GiftCardCouponCode,
@@ -378,8 +375,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Components
             {
                 await _zendatraLogger.LogMessageAsync(strBuilder.ToString());
             }
-            Microsoft.AspNetCore.Mvc.IViewComponentResult theme1SpecificView = View(await ResolveViewPathHelper.GetThemesPathAsync("PayPalFastlaneCheckoutOrderTotals"), model);
-            return theme1SpecificView;
+            return View(await ResolveViewPathHelper.GetThemesPathAsync("PayPalFastlaneCheckoutOrderTotals"), model);
         }
 
         private async Task LogMessageAsync(string message)

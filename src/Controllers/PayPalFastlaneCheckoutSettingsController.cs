@@ -145,7 +145,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public async Task<IActionResult> Configure()
         {
-            await MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Logger.InstallLocaleResources.UpdateAsync();
+            await InstallLocaleResources.UpdateAsync();
 
             // Load the settings from the database.
             var activeStoreScopeConfiguration = await _storeContext.GetActiveStoreScopeConfigurationAsync();

@@ -121,13 +121,13 @@ public class PayPalFastlaneCheckoutWebhookController : BasePluginController
 			order = await _orderRepository.Table.FirstOrDefaultAsync(o =>
 				o.CaptureTransactionId == captureId &&
 				o.PaymentMethodSystemName == PluginLog.SystemName &&
-				!(o.Deleted));
+				!o.Deleted);
 
 		if (order == null && !string.IsNullOrWhiteSpace(authorizationId))
 			order = await _orderRepository.Table.FirstOrDefaultAsync(o =>
 				o.AuthorizationTransactionId == authorizationId &&
 				o.PaymentMethodSystemName == PluginLog.SystemName &&
-				!(o.Deleted));
+				!o.Deleted);
 
 		if (order == null || order.Deleted || !PluginLog.SystemName.Equals(order.PaymentMethodSystemName, StringComparison.InvariantCultureIgnoreCase))
 			return null;
@@ -188,8 +188,7 @@ public class PayPalFastlaneCheckoutWebhookController : BasePluginController
 			var rawRequestString = string.Empty;
 			using (var stream = new StreamReader(Request.Body, Encoding.UTF8))
 			{
-				var rawRequestString1 = await stream.ReadToEndAsync();
-				rawRequestString = rawRequestString1;
+				rawRequestString = await stream.ReadToEndAsync();
 			}
 
 			if (string.IsNullOrEmpty(_pluginSettings.WebhookId))

@@ -219,8 +219,8 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Extensions
                 return false;
             }
 
-            int countryId1 = address1.CountryId != null ? address1.CountryId.Value : 0;
-            int countryId2 = address2.CountryId != null ? address2.CountryId.Value : 0;
+            int countryId1 = address1.CountryId ?? 0;
+            int countryId2 = address2.CountryId ?? 0;
 
             if (countryId1 != countryId2)
             {
@@ -229,8 +229,8 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Extensions
                 return false;
             }
 
-            int stateProvinceId1 = address1.StateProvinceId != null ? address1.StateProvinceId.Value : 0;
-            int stateProvinceId2 = address2.StateProvinceId != null ? address2.StateProvinceId.Value : 0;
+            int stateProvinceId1 = address1.StateProvinceId ?? 0;
+            int stateProvinceId2 = address2.StateProvinceId ?? 0;
 
             if (stateProvinceId1 != stateProvinceId2)
             {

@@ -274,8 +274,7 @@ public static class PaymentDetailsHelper
             }
             return string.Join(", ", venmoParts) + " (Venmo account)";
         }
-        string? emailAddress = (paymentSource.ApplePay != null) ? paymentSource.ApplePay.EmailAddress : paymentSource.GooglePay?.EmailAddress;
-        string? walletEmail = emailAddress;
+        string? walletEmail = (paymentSource.ApplePay != null) ? paymentSource.ApplePay.EmailAddress : paymentSource.GooglePay?.EmailAddress;
         string walletLabel = ((paymentSource.ApplePay != null) ? "Apple Pay account" : "Google Pay account");
         if (!string.IsNullOrWhiteSpace(walletEmail))
         {

@@ -58,7 +58,7 @@ public class ResolveViewPathHelper
         var currentThemeName = await EngineContext.Current.Resolve<IThemeContext>().GetWorkingThemeNameAsync();
 
         var cacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
-        var cacheKeyParameters = new object[] { currentThemeName, $"{file}" };
+        var cacheKeyParameters = new object[] { currentThemeName, file };
         var cacheKey = cacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, cacheKeyParameters);
 
         return await cacheManager.GetAsync(cacheKey, () =>

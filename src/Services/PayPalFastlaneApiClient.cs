@@ -356,7 +356,7 @@ public class PayPalFastlaneApiClient
         string endpoint)      // only the path; getAccessToken is already inside
     {
         var token = await GenerateAccessTokenAsync();
-        var req = new HttpRequestMessage(method, $"{GetBaseUrl()}{endpoint}")
+        return new HttpRequestMessage(method, $"{GetBaseUrl()}{endpoint}")
         {
             Headers =
             {
@@ -364,7 +364,6 @@ public class PayPalFastlaneApiClient
                 Accept = { new MediaTypeWithQualityHeaderValue("application/json") }
             }
         };
-        return req;
     }
 
     /// <summary>

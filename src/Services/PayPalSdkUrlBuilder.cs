@@ -8,7 +8,6 @@ public static class PayPalSdkUrlBuilder
     public static string Build(PayPalFastlaneCheckoutSettings settings, string currencyCode, bool includeFastlane)
     {
         const string paypalSdkBaseUrl = "https://www.paypal.com/sdk/js";
-        var baseUrl = paypalSdkBaseUrl;
         var components = new List<string> { "buttons", "funding-eligibility" };
 
         if (includeFastlane)
@@ -77,9 +76,9 @@ public static class PayPalSdkUrlBuilder
         var queryString = string.Join(
             '&',
             query
-                .Select(pair => $"{pair.Key}={System.Uri.EscapeDataString(pair.Value ?? string.Empty).Replace("%2C", ",")}"));
+                .Select(pair => $"{pair.Key}={Uri.EscapeDataString(pair.Value ?? string.Empty).Replace("%2C", ",")}"));
 
-        return $"{baseUrl}?{queryString}";
+        return $"{paypalSdkBaseUrl}?{queryString}";
     }
 
     public static bool AnyButtonEnabled(PayPalFastlaneCheckoutSettings settings)

@@ -153,7 +153,7 @@ public class PayPalService : IPayPalService
                 startDate = startDate.AddYears(length);
                 break;
         }
-        return $"{startDate.ToString("yyyy-MM-ddTHH:mm:ssZ")}";
+        return startDate.ToString("yyyy-MM-ddTHH:mm:ssZ");
     }
 
     /// <summary>
@@ -465,7 +465,7 @@ public class PayPalService : IPayPalService
     /// </summary>
     /// <param name="shippingAddress">Shipping address</param>
     /// <returns></returns>
-    private async Task<MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane.ShippingDetail> PrepareAdressAsync(Address shippingAddress)
+    private async Task<ShippingDetail> PrepareAdressAsync(Address shippingAddress)
     {
         if (shippingAddress is null)
             return null;
@@ -476,13 +476,13 @@ public class PayPalService : IPayPalService
             ? (!string.IsNullOrWhiteSpace(state.Abbreviation) ? state.Abbreviation : state.Name)
             : null;
 
-        return new MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane.ShippingDetail
+        return new ShippingDetail
         {
-            Name = new MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane.ShippingName
+            Name = new ShippingName
             {
                 FullName = (shippingAddress.FirstName + " " + shippingAddress.LastName).Trim()
             },
-            Address = new MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Models.Fastlane.ShippingAddress
+            Address = new ShippingAddress
             {
                 AddressLine1 = shippingAddress.Address1,
                 AddressLine2 = shippingAddress.Address2,
@@ -529,7 +529,7 @@ public class PayPalService : IPayPalService
         }
 
         var cartOrderTotalForPaypal = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(
-            cart, useRewardPoints: useRewardPoints, usePaymentMethodAdditionalFee: true)).Item1;
+            cart, useRewardPoints: useRewardPoints, usePaymentMethodAdditionalFee: true)).shoppingCartTotal;
 
         if (!cartOrderTotalForPaypal.HasValue)
             throw new NopException(await _localizationService.GetResourceAsync("Payment.CouldNotLoadOrderTotal"));

@@ -157,9 +157,6 @@ public class ShippingOptionsCacheService : IShippingOptionsCacheService
         var sortedRoleIds = customerRoleIds.OrderBy(id => id).ToArray();
 
         var languageId = (await _workContext.GetWorkingLanguageAsync()).Id;
-        var storeId = store.Id;
-        var customerId = customer.Id;
-        var customerRoleIdsKey = sortedRoleIds;
         var currentDate = DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         var productSignature = cart
@@ -200,9 +197,9 @@ public class ShippingOptionsCacheService : IShippingOptionsCacheService
         var cartSignature = new
         {
             Version = CacheVersion,
-            StoreId = storeId,
-            CustomerId = customerId,
-            RoleIds = customerRoleIdsKey,
+            StoreId = store.Id,
+            CustomerId = customer.Id,
+            RoleIds = sortedRoleIds,
             LanguageId = languageId,
             Date = currentDate,
             Items = productSignature,
