@@ -49,7 +49,7 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
             AllowSecondaryAddress = true,
             ShippingOptionsCacheTime = PayPalFastlaneCheckoutDefaults.DefaultShippingOptionsCacheMinutes,
 
-            BrandColor = "black",
+            BrandColor = PayPalFastlaneCheckoutDefaults.DefaultCheckoutBrandColor,
             LogoMode = PayPalFastlaneCheckoutLogoMode.Text,
             LogoPictureId = 0,
             LogoText = string.Empty,
@@ -83,8 +83,8 @@ public partial class PayPalFastlaneCheckoutPlugin : BasePlugin, IMiscPlugin, IPa
             ShowPayLaterMessages = true,
             EnableApplePay = false,
             EnableGooglePay = false,
-            ButtonColor = "blue",
-            ButtonShape = "rect"
+            ButtonColor = PayPalFastlaneCheckoutCommon.ButtonColorBlue,
+            ButtonShape = PayPalFastlaneCheckoutCommon.ButtonShapeRectangle
         };
         await settingService.SaveSettingAsync(settings);
 

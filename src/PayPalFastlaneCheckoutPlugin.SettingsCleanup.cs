@@ -37,8 +37,8 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
                 settings.ShowPayLaterMessages = true;
                 settings.EnableApplePay = false;
                 settings.EnableGooglePay = false;
-                settings.ButtonColor = "gold";
-                settings.ButtonShape = "rect";
+                settings.ButtonColor = PayPalFastlaneCheckoutCommon.ButtonColorGold;
+                settings.ButtonShape = PayPalFastlaneCheckoutCommon.ButtonShapeRectangle;
                 await settingService.SaveSettingAsync(settings, s => s.EnablePayPalButton);
                 await settingService.SaveSettingAsync(settings, s => s.EnableVenmo);
                 await settingService.SaveSettingAsync(settings, s => s.EnablePayLater);

@@ -19,7 +19,7 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout
 
             lang += "/";
 
-            endpointRouteBuilder.MapControllerRoute("PayPalFastlaneCheckout", $"{lang}paypalfastlanecheckout/", new { controller = "PayPalFastlaneCheckout", action = nameof(PayPalFastlaneCheckoutController.Index) });
+            endpointRouteBuilder.MapControllerRoute(PayPalFastlaneCheckoutDefaults.CheckoutRouteName, $"{lang}paypalfastlanecheckout/", new { controller = "PayPalFastlaneCheckout", action = nameof(PayPalFastlaneCheckoutController.Index) });
             endpointRouteBuilder.MapControllerRoute("PayPalFastlaneCheckoutAjaxOrderSummary", $"{lang}paypalfastlanecheckout/ajaxordersummary", new { controller = "PayPalFastlaneCheckout", action = nameof(PayPalFastlaneCheckoutController.AjaxOrderSummary) });
             endpointRouteBuilder.MapControllerRoute("PayPalFastlaneCheckoutAjaxChangeAddress", $"{lang}paypalfastlanecheckout/ajaxchangeaddress", new { controller = "PayPalFastlaneCheckout", action = nameof(PayPalFastlaneCheckoutController.AjaxChangeAddress) });
             endpointRouteBuilder.MapControllerRoute("PayPalFastlaneCheckoutValidateAddresses", $"{lang}paypalfastlanecheckout/validateaddresses", new { controller = "PayPalFastlaneCheckout", action = nameof(PayPalFastlaneCheckoutController.ValidateAddresses) });

@@ -191,8 +191,8 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Controllers
                 ShowPayLaterMessages = payPalFastlaneCheckoutSettings.ShowPayLaterMessages,
                 EnableApplePay = payPalFastlaneCheckoutSettings.EnableApplePay,
                 EnableGooglePay = payPalFastlaneCheckoutSettings.EnableGooglePay,
-                ButtonColor = string.IsNullOrWhiteSpace(payPalFastlaneCheckoutSettings.ButtonColor) ? "gold" : payPalFastlaneCheckoutSettings.ButtonColor,
-                ButtonShape = string.IsNullOrWhiteSpace(payPalFastlaneCheckoutSettings.ButtonShape) ? "rect" : payPalFastlaneCheckoutSettings.ButtonShape
+                ButtonColor = string.IsNullOrWhiteSpace(payPalFastlaneCheckoutSettings.ButtonColor) ? PayPalFastlaneCheckoutCommon.ButtonColorGold : payPalFastlaneCheckoutSettings.ButtonColor,
+                ButtonShape = string.IsNullOrWhiteSpace(payPalFastlaneCheckoutSettings.ButtonShape) ? PayPalFastlaneCheckoutCommon.ButtonShapeRectangle : payPalFastlaneCheckoutSettings.ButtonShape
             };
 
             model.TransactModeValues.Add(new SelectListItem
@@ -385,8 +385,8 @@ namespace MelveVo.Plugin.Misc.PayPalFastlaneCheckout.Controllers
             payPalFastlaneCheckoutSettings.ShowPayLaterMessages = model.ShowPayLaterMessages;
             payPalFastlaneCheckoutSettings.EnableApplePay = model.EnableApplePay;
             payPalFastlaneCheckoutSettings.EnableGooglePay = model.EnableGooglePay;
-            payPalFastlaneCheckoutSettings.ButtonColor = string.IsNullOrWhiteSpace(model.ButtonColor) ? "gold" : (model.ButtonColor.Trim().ToLowerInvariant());
-            payPalFastlaneCheckoutSettings.ButtonShape = string.IsNullOrWhiteSpace(model.ButtonShape) ? "rect" : (model.ButtonShape.Trim().ToLowerInvariant());
+            payPalFastlaneCheckoutSettings.ButtonColor = string.IsNullOrWhiteSpace(model.ButtonColor) ? PayPalFastlaneCheckoutCommon.ButtonColorGold : (model.ButtonColor.Trim().ToLowerInvariant());
+            payPalFastlaneCheckoutSettings.ButtonShape = string.IsNullOrWhiteSpace(model.ButtonShape) ? PayPalFastlaneCheckoutCommon.ButtonShapeRectangle : (model.ButtonShape.Trim().ToLowerInvariant());
 
             // Address drop down list check and adjustments.
             if (!string.IsNullOrEmpty(model.PrimaryAddress))

@@ -164,7 +164,7 @@ public class PayPalService : IPayPalService
     /// <returns>MoneyAmount object</returns>
     public static MoneyAmount PrepareMoney(decimal value, string currencyCode)
     {
-        var format = PayPalFastlaneDefaults.CurrenciesWithoutDecimals.Contains((currencyCode ?? string.Empty).ToUpperInvariant()) ? "0" : "0.00";
+        var format = PayPalFastlaneDefaults.CurrenciesWithoutDecimals.Contains((currencyCode ?? string.Empty).ToUpperInvariant()) ? PayPalFastlaneDefaults.AmountFormatInteger : PayPalFastlaneDefaults.AmountFormatTwoDecimals;
 
         return new MoneyAmount
         {
